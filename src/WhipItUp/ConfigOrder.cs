@@ -32,16 +32,16 @@ internal sealed class ConfigurationManagerAttributes
 internal static class ConfigOrder
 {
     /// <summary>
-    /// First passes +1000 and Last passes -1000. Both pass null as the acceptable-value argument,
-    /// so no value range is attached to the entry.
+    /// First passes +1000 and Last passes -1000. First hands its acceptable values on to the
+    /// description; Last passes null, so no value range is attached to the entry.
     /// </summary>
     public const int FirstOrder = 1_000;
     public const int LastOrder = -1_000;
 
     /// <summary>ConfigDescription that pins the entry to the top of its section
     /// (Order = <see cref="FirstOrder"/>).</summary>
-    public static ConfigDescription First(string description) =>
-        new ConfigDescription(description, null, new ConfigurationManagerAttributes { Order = FirstOrder });
+    public static ConfigDescription First(string description, AcceptableValueBase acceptableValues = null) =>
+        new ConfigDescription(description, acceptableValues, new ConfigurationManagerAttributes { Order = FirstOrder });
 
     /// <summary>ConfigDescription that pins the entry to the bottom of its
     /// section (Order = <see cref="LastOrder"/>).</summary>

@@ -5,7 +5,7 @@ using System.Reflection;
 using System.Text.RegularExpressions;
 using BepInEx.Configuration;
 
-namespace Fensaro.Common
+namespace FensaroCore.Common
 {
     /// <summary>
     /// Small config file care routines for a BepInEx 5 mod.

@@ -1,7 +1,7 @@
 using Jotunn.Entities;
 using Jotunn.Managers;
 
-namespace Fensaro.Common
+namespace FensaroCore.Common
 {
     /// <summary>
     /// The shared build menu category of FENSARO mods.

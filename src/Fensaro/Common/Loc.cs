@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Text;
 using Jotunn.Managers;
 
-namespace Fensaro.Common
+namespace FensaroCore.Common
 {
     /// <summary>
     /// Game texts of the FENSARO mods. Before the game's localization is ready, a key without an English text shows as itself.

@@ -4,7 +4,7 @@ using System.Diagnostics;
 using System.Globalization;
 using BepInEx.Logging;
 
-namespace Fensaro.Common
+namespace FensaroCore.Common
 {
     /// <summary>
     /// Logging for the FENSARO mods. Every line gets a timestamp, and the log is marked when a
@@ -106,6 +106,24 @@ namespace Fensaro.Common
 
         /// <summary>Whether the player has switched debug logging on. Safe before anything is ready.</summary>
         public static bool DebugOn { get { try { return _debugOn != null && _debugOn(); } catch (NullReferenceException) { return false; } } }
+
+        private static readonly Dictionary<string, double> LastEvery = new Dictionary<string, double>();
+
+        /// <summary>
+        /// Verbose line that is written at most once per <paramref name="seconds"/> for the same
+        /// key, for lines from code that runs every frame.
+        /// </summary>
+        public static void Every(string key, double seconds, string message)
+        {
+            if (!DebugOn) return;
+            double now = Clock.Elapsed.TotalSeconds, last;
+            lock (RepeatLock)
+            {
+                if (LastEvery.TryGetValue(key ?? "", out last) && now - last < seconds) return;
+                LastEvery[key ?? ""] = now;
+            }
+            Info(message);
+        }
 
         private static readonly Dictionary<string, double> LastWritten = new Dictionary<string, double>();
         private static readonly Stopwatch Clock = Stopwatch.StartNew();

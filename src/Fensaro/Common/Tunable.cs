@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using BepInEx.Configuration;
 
-namespace Fensaro.Common
+namespace FensaroCore.Common
 {
     /// <summary>
     /// One tunable number of a mod.

@@ -4,7 +4,7 @@ using System.Reflection;
 using HarmonyLib;
 using UnityEngine;
 
-namespace Fensaro.Common
+namespace FensaroCore.Common
 {
     /// <summary>
     /// Keeps the player still while windows of a mod are open.
@@ -31,7 +31,7 @@ namespace Fensaro.Common
                     _harmony.Patch(visible, postfix: new HarmonyMethod(typeof(UiInputLock), "VisiblePostfix"));
                     _patched++;
                 }
-                else Fensaro.Ui.UiLog.Warn("UiInputLock: TextInput.IsVisible not found - the player can still move while a menu is open");
+                else FensaroCore.Ui.UiLog.Warn("UiInputLock: TextInput.IsVisible not found - the player can still move while a menu is open");
 
                 foreach (MethodInfo m in AccessTools.GetDeclaredMethods(typeof(ZInput)))   // Every overload.
                     if (m.Name == "GetMouseScrollWheel" && m.ReturnType == typeof(float) && !m.IsGenericMethod)
@@ -39,10 +39,10 @@ namespace Fensaro.Common
                         _harmony.Patch(m, postfix: new HarmonyMethod(typeof(UiInputLock), "ScrollPostfix"));
                         _patched++;
                     }
-                Fensaro.Ui.UiLog.Verbose("UiInputLock: " + _patched + " game method(s) patched (TextInput.IsVisible + ZInput.GetMouseScrollWheel)");
+                FensaroCore.Ui.UiLog.Verbose("UiInputLock: " + _patched + " game method(s) patched (TextInput.IsVisible + ZInput.GetMouseScrollWheel)");
             }
-            catch (HarmonyException ex) { Fensaro.Ui.UiLog.Warn("UiInputLock: patching failed: " + ex.Message); }
-            catch (Exception ex) { Fensaro.Ui.UiLog.Warn("UiInputLock: install failed: " + ex.Message); }
+            catch (HarmonyException ex) { FensaroCore.Ui.UiLog.Warn("UiInputLock: patching failed: " + ex.Message); }
+            catch (Exception ex) { FensaroCore.Ui.UiLog.Warn("UiInputLock: install failed: " + ex.Message); }
             return _patched > 0;
         }
 
@@ -54,7 +54,7 @@ namespace Fensaro.Common
             Holders.Add(who);
             Cursor.lockState = CursorLockMode.None;
             Cursor.visible = true;
-            Fensaro.Ui.UiLog.Verbose("UiInputLock: held by '" + who + "' (" + Holders.Count + " holder(s))");
+            FensaroCore.Ui.UiLog.Verbose("UiInputLock: held by '" + who + "' (" + Holders.Count + " holder(s))");
             return Holders.Contains(who);   // True when recovered: this holder is counted now.
         }
 
@@ -65,7 +65,7 @@ namespace Fensaro.Common
         {
             int before = Holders.Count;
             Holders.Remove(who);
-            if (before != Holders.Count) Fensaro.Ui.UiLog.Verbose("UiInputLock: released by '" + who + "' (" + Holders.Count + " holder(s) left)");
+            if (before != Holders.Count) FensaroCore.Ui.UiLog.Verbose("UiInputLock: released by '" + who + "' (" + Holders.Count + " holder(s) left)");
             return !Holders.Contains(who);   // True when recovered: no holder by this name.
         }
 

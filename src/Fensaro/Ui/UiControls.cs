@@ -4,7 +4,7 @@ using System.Globalization;
 using UnityEngine;
 using UnityEngine.UIElements;
 
-namespace Fensaro.Ui
+namespace FensaroCore.Ui
 {
     /// <summary>
     /// The controls the panel is built from: buttons, read-only field buttons, a heading, notes,

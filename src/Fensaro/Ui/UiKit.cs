@@ -4,7 +4,7 @@ using UnityEngine;
 using UnityEngine.TextCore.Text;
 using UnityEngine.UIElements;
 
-namespace Fensaro.Ui;
+namespace FensaroCore.Ui;
 
 /// <summary>
 /// Log sink for UiKit. Defaults to Unity's Debug; a plugin adapts these to

@@ -1,5 +1,5 @@
 using HarmonyLib;
-using Fensaro.Common;
+using FensaroCore.Common;
 using UnityEngine;
 
 namespace WhipItUp.Sounds
@@ -58,38 +58,6 @@ namespace WhipItUp.Sounds
                 effect.m_enabled = !duplicate;
                 if (!duplicate) _lastSlap = now;
                 ModLog.Verbose("Sound: frame " + Time.frameCount + (duplicate ? " duplicate slap of the same swing dropped" : " slap requested"));
-            }
-        }
-    }
-
-    /// <summary>
-    /// Makes a sound start partway in by moving the playback position of the
-    /// playing AudioSources below this object to StartSeconds, within the
-    /// first 10 frames after it is enabled.
-    /// </summary>
-    internal sealed class SoundStartOffset : MonoBehaviour
-    {
-        /// <summary>Where the sound should start, in seconds.</summary>
-        public float StartSeconds;
-        private AudioSource[] _sources;
-        private int _frames;
-
-        private void OnEnable()
-        {
-            _sources = GetComponentsInChildren<AudioSource>(true);
-            _frames = 0;
-        }
-
-        private void Update()
-        {
-            if (StartSeconds <= 0f || _sources == null || ++_frames > 10) { enabled = false; return; }
-            foreach (var source in _sources)
-            {
-                if (source == null || source.clip == null) continue;
-                if (!source.isPlaying || source.time >= StartSeconds) continue;
-                source.time = Mathf.Min(StartSeconds, source.clip.length - 0.01f);
-                ModLog.Verbose("Sound: '" + source.clip.name + "' jumped to " + source.time.ToString("0.000") + " s (frame " + _frames + ")");
-                enabled = false;
             }
         }
     }

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using UnityEngine;
 using UnityEngine.UIElements;
-using Fensaro.Ui;
+using FensaroCore.Ui;
 
 namespace WhipItUp.Ui
 {

@@ -1,6 +1,6 @@
 using System;
 using System.Globalization;
-using Fensaro.Ui;
+using FensaroCore.Ui;
 using UnityEngine;
 using UnityEngine.UIElements;
 

@@ -7,7 +7,7 @@ using Jotunn.Managers;
 using UnityEngine;
 using WhipItUp.Ui;
 using WhipItUp.Sounds;
-using Fensaro.Common;
+using FensaroCore.Common;
 using SharedData = ItemDrop.ItemData.SharedData;
 
 namespace WhipItUp.Weapons

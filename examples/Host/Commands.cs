@@ -1,0 +1,112 @@
+// The host example's commands (README: "The host example"): the game's part of each job.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using BepInEx;
+using BepInEx.Configuration;
+using UnityEngine;
+
+namespace Host
+{
+    internal static class Commands
+    {
+        private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
+
+        internal static void Run(List<string> w)
+        {
+            switch (w[0])
+            {
+                case "frames": Program.Frames(int.Parse(w[1], Inv)); break;
+                case "set": Set(w[1], w[2], w[3]); break;
+                case "peer": Peer(w[1]); break;
+                case "world": World(); break;
+                case "give": Give(w[1]); break;
+                case "equip": Equip(w[1]); break;
+                case "craft": Craft(w[1], w.Count > 2 ? int.Parse(w[2], Inv) : 1); break;
+                default: System.Console.WriteLine("unknown command '" + w[0] + "'"); break;
+            }
+        }
+
+        private static void Set(string section, string key, string value)
+        {
+            var def = new ConfigDefinition(section, key);
+            BaseUnityPlugin owner = Program.Loaded.FirstOrDefault(p => p.Config.ContainsKey(def));
+            if (owner == null) { System.Console.WriteLine("no setting [" + section + "] " + key); return; }
+            ConfigEntryBase entry = owner.Config[def];
+            entry.SetSerializedValue(value);
+            System.Console.WriteLine("[" + section + "] " + key + " = " + entry.GetSerializedValue());
+        }
+
+        private static string L(string text) => Localization.instance.Localize(text);
+
+        private static Player Me()
+        {
+            if (Player.m_localPlayer == null) throw new InvalidOperationException("no world (type 'world' first)");
+            return Player.m_localPlayer;
+        }
+
+        private static void World()
+        {
+            if (!GameWorld.Start()) { System.Console.WriteLine("world: already running"); return; }
+            Jotunn.Managers.PrefabManager.InvokeOnVanillaPrefabsAvailable();
+            Player p = GameWorld.SpawnPlayer();
+            System.Console.WriteLine("world: " + ObjectDB.instance.m_items.Count + " items, " + ObjectDB.instance.m_recipes.Count + " recipes, "
+                + ZNetScene.instance.m_prefabs.Count + " prefabs; player '" + p.GetPlayerName() + "' at " + p.transform.position);
+        }
+
+        private static void Give(string prefab)
+        {
+            ItemDrop.ItemData item = Me().GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(prefab), 1);
+            if (item == null) { System.Console.WriteLine("give: no item '" + prefab + "'"); return; }
+            System.Console.WriteLine("give: " + prefab + " '" + L(item.m_shared.m_name) + "' - " + L(item.m_shared.m_description));
+        }
+
+        private static void Equip(string prefab)
+        {
+            Player me = Me();
+            ItemDrop.ItemData item = me.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == prefab);
+            if (item == null) { System.Console.WriteLine("equip: no " + prefab + " in the inventory (give it first)"); return; }
+            if (!me.EquipItem(item)) { System.Console.WriteLine("equip: " + prefab + " cannot be held"); return; }
+            GameObject held = me.GetComponent<VisEquipment>().GetRightItemInstance();
+            System.Console.WriteLine("equip: " + prefab + " in the right hand");
+            if (held != null) Tree(held.transform, "  ");
+        }
+
+        /// <summary>A hierarchy with each object's components, mesh and material.</summary>
+        internal static void Tree(Transform t, string indent)
+        {
+            var parts = new List<string>();
+            foreach (Component c in t.GetComponents<Component>())
+            {
+                if (c is Transform) continue;
+                string extra = c is MeshFilter mf && mf.sharedMesh != null ? "(" + mf.sharedMesh.name + ")"
+                    : c is SkinnedMeshRenderer sk ? "(" + (sk.sharedMesh != null ? sk.sharedMesh.name : "") + ", " + sk.bones.Length + " bones)"
+                    : c is Renderer r && r.sharedMaterial != null ? "(" + r.sharedMaterial.name + ": " + (r.sharedMaterial.mainTexture != null ? r.sharedMaterial.mainTexture.name : "no texture") + ")" : "";
+                parts.Add(c.GetType().Name + extra);
+            }
+            if (t.name.StartsWith("fall_") && !t.name.EndsWith("_0")) return;
+            System.Console.WriteLine(indent + t.name + (parts.Count > 0 ? " [" + string.Join(", ", parts) + "]" : "") + " scale " + t.localScale.x.ToString("0.##", Inv));
+            foreach (Transform ch in t) Tree(ch, indent + "  ");
+        }
+
+        private static void Craft(string prefab, int quality)
+        {
+            GameObject p = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(prefab) : null;
+            if (p == null) { System.Console.WriteLine("craft: no item '" + prefab + "' (is a world running?)"); return; }
+            Recipe r = ObjectDB.instance.GetRecipe(p.GetComponent<ItemDrop>().m_itemData);
+            if (r == null) { System.Console.WriteLine("craft: no recipe for " + prefab); return; }
+            string station = r.m_craftingStation != null ? r.m_craftingStation.name + " " + r.m_minStationLevel : "no station";
+            System.Console.WriteLine("craft: " + prefab + " quality " + quality + " at " + station + ": "
+                + string.Join(", ", r.m_resources.Select(q => q.GetAmount(quality) + " " + q.m_resItem.name)));
+        }
+
+        private static void Peer(string role)
+        {
+            ZNet net = ZNet.instance;
+            net.m_isServer = role == "server";
+            net.m_isAdmin = role != "client";
+            System.Console.WriteLine("peer: server " + net.IsServer() + ", admin " + net.LocalPlayerIsAdminOrHost());
+        }
+    }
+}

@@ -1,0 +1,39 @@
+// Stand-in for Unity's input, cursor and screen, not the real engine; it holds only what this
+// project calls.
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public enum KeyCode
+    {
+        None = 0, Backspace = 8, Tab = 9, Return = 13, Escape = 27, Space = 32,
+        Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
+        A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
+        Delete = 127, UpArrow = 273, DownArrow, RightArrow, LeftArrow, Insert, Home, End, PageUp, PageDown,
+        F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
+        RightShift = 303, LeftShift, RightControl, LeftControl, RightAlt, LeftAlt,
+        Mouse0 = 323, Mouse1, Mouse2
+    }
+
+    public enum CursorLockMode { None, Locked, Confined }
+
+    public static class Cursor
+    {
+        public static CursorLockMode lockState = CursorLockMode.Locked;
+        public static bool visible;
+    }
+
+    public static class Input
+    {
+        internal static readonly HashSet<KeyCode> Down = new HashSet<KeyCode>();
+        public static bool GetKeyDown(KeyCode k) => Down.Contains(k);
+        public static bool GetKey(KeyCode k) => Down.Contains(k);
+        public static Vector3 mousePosition;
+    }
+
+    public static class Screen
+    {
+        public static int width = 1920;
+        public static int height = 1080;
+    }
+}
