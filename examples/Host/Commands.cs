@@ -23,6 +23,9 @@ namespace Host
                 case "world": World(); break;
                 case "give": Give(w[1]); break;
                 case "equip": Equip(w[1]); break;
+                case "spawn": Spawn(w[1], float.Parse(w[2], Inv)); break;
+                case "attack": Attack(w[1] == "2"); break;
+                case "stand": Stand(w[1]); break;
                 case "craft": Craft(w[1], w.Count > 2 ? int.Parse(w[2], Inv) : 1); break;
                 default: System.Console.WriteLine("unknown command '" + w[0] + "'"); break;
             }
@@ -59,7 +62,9 @@ namespace Host
         {
             ItemDrop.ItemData item = Me().GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(prefab), 1);
             if (item == null) { System.Console.WriteLine("give: no item '" + prefab + "'"); return; }
-            System.Console.WriteLine("give: " + prefab + " '" + L(item.m_shared.m_name) + "' - " + L(item.m_shared.m_description));
+            Sprite icon = item.m_shared.m_icons.Length > 0 ? item.m_shared.m_icons[0] : null;
+            System.Console.WriteLine("give: " + prefab + " '" + L(item.m_shared.m_name) + "' - " + L(item.m_shared.m_description)
+                + " (icon " + (icon != null ? icon.name + " " + icon.rect.width + "x" + icon.rect.height : "none") + ")");
         }
 
         private static void Equip(string prefab)
@@ -81,14 +86,16 @@ namespace Host
             {
                 if (c is Transform) continue;
                 string extra = c is MeshFilter mf && mf.sharedMesh != null ? "(" + mf.sharedMesh.name + ")"
-                    : c is SkinnedMeshRenderer sk ? "(" + (sk.sharedMesh != null ? sk.sharedMesh.name : "") + ", " + sk.bones.Length + " bones)"
-                    : c is Renderer r && r.sharedMaterial != null ? "(" + r.sharedMaterial.name + ": " + (r.sharedMaterial.mainTexture != null ? r.sharedMaterial.mainTexture.name : "no texture") + ")" : "";
+                    : c is SkinnedMeshRenderer sk ? "(" + (sk.sharedMesh != null ? sk.sharedMesh.name : "") + ", " + sk.bones.Length + " bones" + Material(sk) + ")"
+                    : c is Renderer r ? "(" + Material(r).TrimStart(',', ' ') + ")" : "";
                 parts.Add(c.GetType().Name + extra);
             }
             if (t.name.StartsWith("fall_") && !t.name.EndsWith("_0")) return;
             System.Console.WriteLine(indent + t.name + (parts.Count > 0 ? " [" + string.Join(", ", parts) + "]" : "") + " scale " + t.localScale.x.ToString("0.##", Inv));
             foreach (Transform ch in t) Tree(ch, indent + "  ");
         }
+
+        private static string Material(Renderer r) => r.sharedMaterial == null ? "" : ", " + r.sharedMaterial.name + ": " + (r.sharedMaterial.mainTexture != null ? r.sharedMaterial.mainTexture.name : "no texture");
 
         private static void Craft(string prefab, int quality)
         {
@@ -99,6 +106,43 @@ namespace Host
             string station = r.m_craftingStation != null ? r.m_craftingStation.name + " " + r.m_minStationLevel : "no station";
             System.Console.WriteLine("craft: " + prefab + " quality " + quality + " at " + station + ": "
                 + string.Join(", ", r.m_resources.Select(q => q.GetAmount(quality) + " " + q.m_resItem.name)));
+        }
+
+        private static void Spawn(string prefab, float metres)
+        {
+            Transform me = Me().transform;
+            GameObject go = GameWorld.Spawn(prefab, me.position + me.forward * metres, Quaternion.LookRotation(-me.forward));
+            Character c = go != null ? go.GetComponent<Character>() : null;
+            if (c == null) { System.Console.WriteLine("spawn: no creature '" + prefab + "'"); return; }
+            System.Console.WriteLine("spawn: " + prefab + " at " + go.transform.position + ", health " + c.GetHealth().ToString("0.#", Inv));
+        }
+
+        /// <summary>Starts the held weapon's attack and runs frames until it is over.</summary>
+        private static void Attack(bool secondary)
+        {
+            Player me = Me();
+            if (!me.StartAttack(null, secondary)) { System.Console.WriteLine("attack: cannot attack now (nothing held, no such attack, or one runs)"); return; }
+            Animator a = me.GetComponentInChildren<Animator>();
+            AnimatorStateInfo st = a.GetCurrentAnimatorStateInfo(0);
+            AnimationClip clip = a.CurrentClip;
+            System.Console.WriteLine("attack: " + (secondary ? "secondary" : "primary") + " plays state hash " + st.shortNameHash + " with clip '" + (clip != null ? clip.name : "none") + "'");
+            int n = 0;
+            while (me.InAttack() && n++ < 600) Program.Frames(1);
+            System.Console.WriteLine("attack: over after " + n + " frame(s)");
+        }
+
+        private static void Stand(string prefab)
+        {
+            Player me = Me();
+            ItemDrop.ItemData item = me.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == prefab);
+            if (item == null) { System.Console.WriteLine("stand: no " + prefab + " in the inventory (give it first)"); return; }
+            GameObject go = GameWorld.Spawn("itemstand", me.transform.position + me.transform.forward * 2f + Vector3.up * 1.5f, Quaternion.LookRotation(-me.transform.forward));
+            ItemStand stand = go.GetComponent<ItemStand>();
+            if (!stand.UseItem(me, item)) { System.Console.WriteLine("stand: " + prefab + " cannot hang there"); return; }
+            Program.Frames(2);
+            GameObject visual = stand.GetVisualItem();
+            System.Console.WriteLine("stand: " + prefab + " on the item stand at " + go.transform.position + ", item at " + visual.transform.position);
+            Tree(visual.transform, "  ");
         }
 
         private static void Peer(string role)

@@ -20,6 +20,9 @@ namespace Host
     internal static class Program
     {
         private const float FrameSeconds = 1f / 60f;
+        private static readonly System.Globalization.CultureInfo Inv = System.Globalization.CultureInfo.InvariantCulture;
+        private static int _sounds;
+        private static float _freeze;
         private static readonly List<BaseUnityPlugin> Plugins = new List<BaseUnityPlugin>();
 
         private static int Main(string[] args)
@@ -28,6 +31,7 @@ namespace Host
             Paths.ConfigPath = Path.Combine(Directory.GetCurrentDirectory(), "BepInEx", "config");
             Directory.CreateDirectory(Paths.ConfigPath);
             new GameObject("_ZNet").AddComponent<ZNet>();
+            global::Console.Damaged = (c, d) => System.Console.WriteLine("damage: " + c.name + " takes " + d.ToString("0.#", Inv) + " (health " + c.GetHealth().ToString("0.#", Inv) + ")");
             if (!LoadPlugins()) return 1;
             string line;
             while ((line = System.Console.ReadLine()) != null)
@@ -98,7 +102,25 @@ namespace Host
             {
                 EngineLoop.Frame(FrameSeconds);
                 ZInput.EndFrame();
+                Report();
                 System.Threading.Thread.Sleep(2);
+            }
+        }
+
+        /// <summary>What the game shows of a frame: the sounds that started, a new hit pause of the player.</summary>
+        private static void Report()
+        {
+            for (; _sounds < ZSFX.Played.Count; _sounds++)
+            {
+                ZSFX z = ZSFX.Played[_sounds];
+                AudioSource src = z.GetSource();
+                System.Console.WriteLine("sound: " + z.name + " plays '" + src.clip.name + "' (" + src.clip.length.ToString("0.000", Inv) + " s) at volume " + src.volume.ToString("0.##", Inv));
+            }
+            Player me = Player.m_localPlayer;
+            if (me != null && me.GetLastFreezeDuration() != _freeze)
+            {
+                _freeze = me.GetLastFreezeDuration();
+                System.Console.WriteLine("freeze: the swing pauses " + _freeze.ToString("0.###", Inv) + " s");
             }
         }
 

@@ -172,7 +172,7 @@ public class Character : MonoBehaviour
         if (hit.m_pushForce > 0f)
         {
             m_pushDir = hit.m_dir.normalized;
-            m_pushSpeed = hit.m_pushForce / Math.Max(1f, m_mass) * 10f;
+            m_pushSpeed = hit.m_pushForce / Math.Max(1f, m_mass) * 2f;
         }
         ApplyDamage(hit, true, true);
         if (hit.m_statusEffectHash != 0 && !IsDead())

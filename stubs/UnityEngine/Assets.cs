@@ -242,7 +242,6 @@ namespace UnityEngine
         {
             var size = new Vector3(Num(k, 3, 0.1f), Num(k, 4, 0.5f), Num(k, 5, 0.1f));
             var root = new GameObject(k[1]);
-            root.SetActiveSilently(false);
             var mesh = new Mesh { name = k[1] + "_mesh", vertexCount = 24, bounds = new Bounds(new Vector3(0, size.y / 2f, 0), size) };
             var body = new GameObject(k[1] + "_body");
             body.transform.SetParentSilently(root.transform);

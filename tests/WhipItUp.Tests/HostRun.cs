@@ -18,12 +18,12 @@ namespace WhipItUp.Tests
         internal string CfgPath => Path.Combine(Folder, "BepInEx", "config", "com.velvemex.WhipItUp.cfg");
 
         /// <summary>Starts the host; a cfg text, when given, is written first.</summary>
-        internal HostRun(string cfg = null)
+        internal HostRun(string cfg = null, string bin = null)
         {
             Folder = Path.Combine(Path.GetTempPath(), "whipitup-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.GetDirectoryName(CfgPath));
             if (cfg != null) File.WriteAllText(CfgPath, cfg);
-            var info = new ProcessStartInfo("dotnet", "\"" + Path.Combine(AppContext.BaseDirectory, "Host.dll") + "\"")
+            var info = new ProcessStartInfo("dotnet", "\"" + Path.Combine(bin ?? AppContext.BaseDirectory, "Host.dll") + "\"")
             {
                 WorkingDirectory = Folder,
                 RedirectStandardInput = true,
@@ -70,6 +70,16 @@ namespace WhipItUp.Tests
             if (!_p.WaitForExit(120000)) _p.Kill();
             _p.WaitForExit();
             return Output;
+        }
+
+        /// <summary>A copy of the host and plug-ins in a folder of its own, whose bundle the caller may change.</summary>
+        internal static string CopyOfBin()
+        {
+            string bin = Path.Combine(Path.GetTempPath(), "whipitup-bin-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(bin);
+            foreach (string f in Directory.GetFiles(AppContext.BaseDirectory))
+                if (f.EndsWith(".dll") || f.EndsWith(".json") || Path.GetFileName(f) == "whipitup") File.Copy(f, Path.Combine(bin, Path.GetFileName(f)));
+            return bin;
         }
 
         internal static int Count(string text, string part) => text.Split(new[] { part }, StringSplitOptions.None).Length - 1;
