@@ -26,6 +26,12 @@ namespace Host
                 case "spawn": Spawn(w[1], float.Parse(w[2], Inv)); break;
                 case "attack": Attack(w[1] == "2"); break;
                 case "stand": Stand(w[1]); break;
+                case "key": Key(w[1]); break;
+                case "ui": Ui.Print(); break;
+                case "click": Ui.Click(w[1]); break;
+                case "pick": Ui.Pick(w[1], w[2]); break;
+                case "drag": Ui.Drag(w[1], float.Parse(w[2], Inv), float.Parse(w[3], Inv), w.Count > 4 ? int.Parse(w[4], Inv) : 0); break;
+                case "wheel": Ui.Wheel(w[1], float.Parse(w[2], Inv)); Frame(); break;
                 case "craft": Craft(w[1], w.Count > 2 ? int.Parse(w[2], Inv) : 1); break;
                 default: System.Console.WriteLine("unknown command '" + w[0] + "'"); break;
             }
@@ -106,6 +112,24 @@ namespace Host
             string station = r.m_craftingStation != null ? r.m_craftingStation.name + " " + r.m_minStationLevel : "no station";
             System.Console.WriteLine("craft: " + prefab + " quality " + quality + " at " + station + ": "
                 + string.Join(", ", r.m_resources.Select(q => q.GetAmount(quality) + " " + q.m_resItem.name)));
+        }
+
+        /// <summary>Presses a key for one frame.</summary>
+        private static void Key(string key)
+        {
+            ZInput.SimulateKey((KeyCode)Enum.Parse(typeof(KeyCode), key, true));
+            Frame();
+        }
+
+        /// <summary>One frame; then where the player and the game camera moved, if they did.</summary>
+        private static void Frame()
+        {
+            Player me = Player.m_localPlayer;
+            Vector3 was = me != null ? me.transform.position : Vector3.zero;
+            float zoom = GameCamera.instance != null ? GameCamera.instance.m_distance : 0f;
+            Program.Frames(1);
+            if (me != null && me.transform.position != was) System.Console.WriteLine("player: moved to " + me.transform.position);
+            if (GameCamera.instance != null && GameCamera.instance.m_distance != zoom) System.Console.WriteLine("camera: zoomed to " + GameCamera.instance.m_distance.ToString("0.##", Inv) + " m");
         }
 
         private static void Spawn(string prefab, float metres)

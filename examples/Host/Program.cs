@@ -44,6 +44,7 @@ namespace Host
                 try { Commands.Run(words); }
                 catch (Exception e) when (!(e is OutOfMemoryException)) { System.Console.WriteLine("error: " + e.Message); }
                 EngineLoop.FlushDestroyed();
+                Ui.Layout();
             }
             Quit();
             return 0;
@@ -102,6 +103,7 @@ namespace Host
             {
                 EngineLoop.Frame(FrameSeconds);
                 ZInput.EndFrame();
+                Ui.Layout();
                 Report();
                 System.Threading.Thread.Sleep(2);
             }

@@ -1,8 +1,12 @@
 /*
- * The FensaroCore plug-in: the shared library of the FENSARO mods, loaded before them.
+ * The FensaroCore plug-in: the shared library of the FENSARO mods, loaded before them. It holds
+ * the player still while a menu is open, routes the UI log into the mod log and runs the hub
+ * window.
  */
 using BepInEx;
 using FensaroCore.Common;
+using FensaroCore.Features.Hub;
+using FensaroCore.Ui;
 
 namespace FensaroCore
 {
@@ -15,7 +19,21 @@ namespace FensaroCore
 
         private void Awake()
         {
+            UiLog.VerboseSink = s => ModLog.Verbose(s);
+            UiLog.WarnSink = s => ModLog.Warn(s);
+            UiLog.ErrorSink = s => ModLog.Error(s);
+            UiInputLock.Install(Guid);
             ModLog.Verbose("FensaroCore " + Version + " loaded");
+        }
+
+        private void Update()
+        {
+            HubWindow.Tick();
+        }
+
+        private void OnDestroy()
+        {
+            HubWindow.Close("shutdown");
         }
     }
 }

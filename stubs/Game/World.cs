@@ -64,6 +64,8 @@ public static class GameWorld
         others.Add(Creature("Boar", false, 50f, 0.5f, 0.8f, 60f));
         others.Add(Creature("Greydwarf", true, 40f, 0.5f, 1.6f, 100f));
         others.Add(Creature("Troll", true, 400f, 1.2f, 4f, 600f));
+        foreach (Skills.SkillType t in new[] { Skills.SkillType.Swords, Skills.SkillType.Clubs, Skills.SkillType.Spears, Skills.SkillType.Unarmed, Skills.SkillType.Blocking })
+            Localization.instance.AddWord("skill_" + t.ToString().ToLowerInvariant(), t.ToString());
         Localization.instance.AddWord("item_club", "Club");
         Localization.instance.AddWord("item_mace_eldner", "Elder mace");
         Localization.instance.AddWord("item_spear_bronze", "Bronze spear");
@@ -74,7 +76,9 @@ public static class GameWorld
         ZNetScene scene = db.AddComponent<ZNetScene>();
         scene.m_prefabs.AddRange(items);
         scene.m_prefabs.AddRange(others);
-        db.AddComponent<GameCamera>();
+        var cam = new GameObject("Main Camera") { tag = "MainCamera" };
+        cam.AddComponent<Camera>();
+        cam.AddComponent<GameCamera>();
 
         var ground = new GameObject("terrain") { layer = LayerMask.NameToLayer("terrain") };
         BoxCollider box = ground.AddComponent<BoxCollider>();

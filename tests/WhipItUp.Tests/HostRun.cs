@@ -82,6 +82,16 @@ namespace WhipItUp.Tests
             return bin;
         }
 
+        /// <summary>What the host printed for the n-th command that starts with the text (0 = first).</summary>
+        internal static string After(string output, string command, int n = 0)
+        {
+            int at = -1;
+            for (int i = 0; i <= n; i++) at = output.IndexOf("> " + command, at + 1, StringComparison.Ordinal);
+            if (at < 0) return "";
+            int end = output.IndexOf("\n> ", at + 2, StringComparison.Ordinal);
+            return end < 0 ? output.Substring(at) : output.Substring(at, end - at);
+        }
+
         internal static int Count(string text, string part) => text.Split(new[] { part }, StringSplitOptions.None).Length - 1;
 
         public void Dispose()

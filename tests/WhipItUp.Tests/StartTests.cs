@@ -67,7 +67,7 @@ namespace WhipItUp.Tests
             string o = HostRun.Run(HostRun.Debug, "set General \"Enable Whip\" false", "set General \"Enable Whip\" true");
             Assert.Contains("Plugin: config [General] Enable Whip changed - refreshing the features", o);
             Assert.Contains("WhipFeature: stopped", o);
-            Assert.Contains("ModInstaller: refreshed, running [skill, paddle, flogger, whip]", o);
+            Assert.Contains("ModInstaller: refreshed, running [skill, paddle, flogger, whip, viewer]", o);
         }
 
         [Fact]

@@ -1,7 +1,8 @@
 /*
  * Builds the mod's features in a fixed order and keeps them matched to the settings. Install
- * starts every feature whose IsEnabled() is true, Refresh starts or stops each one to match, and
- * Uninstall stops the running ones in reverse order. A feature that throws is logged and counted
+ * registers the mod's hub page and starts every feature whose IsEnabled() is true, Refresh starts
+ * or stops each one to match, and Uninstall stops the running ones in reverse order and takes the
+ * page down. A feature that throws is logged and counted
  * as a failure; the others still run.
  */
 using System;
@@ -12,7 +13,9 @@ using FensaroCore.Core;
 using WhipItUp.Features.Flogger.Infrastructure;
 using WhipItUp.Features.Paddle.Infrastructure;
 using WhipItUp.Features.Skill.Infrastructure;
+using WhipItUp.Features.Viewer.Infrastructure;
 using WhipItUp.Features.Whip.Infrastructure;
+using WhipItUp.Ui;
 
 namespace WhipItUp.Bootstrap
 {
@@ -31,14 +34,14 @@ namespace WhipItUp.Bootstrap
             // The skill comes first: the flogger and whip items train it.
             Features = new FeatureSet(new IFeature[]
             {
-                new SkillFeature(), new PaddleFeature(), new FloggerFeature(), new WhipFeature(),
+                new SkillFeature(), new PaddleFeature(), new FloggerFeature(), new WhipFeature(), new ViewerFeature(),
             });
         }
 
         internal bool Install()
         {
             Current = this;
-            bool ok = true;
+            bool ok = HubTabs.RegisterModPage(_config);
             foreach (IFeature f in Features.All)
                 if (Wanted(f)) ok &= Features.Start(f);
             ModLog.Verbose("ModInstaller: installed, running [" + string.Join(", ", Features.Running) + "]" + (ok ? "" : " - some steps failed"));
@@ -63,6 +66,7 @@ namespace WhipItUp.Bootstrap
             bool ok = true;
             for (int i = Features.All.Count - 1; i >= 0; i--)
                 if (Features.IsRunning(Features.All[i].Id)) ok &= Features.Stop(Features.All[i]);
+            ok &= HubTabs.UnregisterModPage();
             if (Current == this) Current = null;
             ModLog.Verbose("ModInstaller: uninstalled (" + (ok ? "clean" : "some steps failed") + ")");
             return ok;

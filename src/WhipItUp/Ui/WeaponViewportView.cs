@@ -13,7 +13,7 @@ namespace WhipItUp.Ui
         // A null factory or a null scene means "no 3D here": the plain name placeholder is shown instead.
         // `settings` holds the frame height and camera tuning knobs.
         internal static VisualElement Build(Func<string, string> text, WeaponSelection selection,
-            Func<IWeaponScene> makeScene = null, ViewerSettings settings = null)
+            Func<IWeaponScene> makeScene = null, ViewerSettings settings = null, bool picker = true)
         {
             settings = settings ?? new ViewerSettings();
             settings.Clamp(UiLog.Verbose);
@@ -21,7 +21,8 @@ namespace WhipItUp.Ui
             // A tab in a scrolling page must not be squeezed by flex.
             root.style.flexShrink = 0;
 
-            root.Add(WeaponPicker.Build(text, selection));
+            // A page that shows its own pickers asks for none here.
+            if (picker) root.Add(WeaponPicker.Build(text, selection));
 
             // The frame holds the picture, which fills it edge to edge.
             var frame = new VisualElement { name = "whipitup-viewport" };
@@ -48,7 +49,7 @@ namespace WhipItUp.Ui
         {
             frame.style.justifyContent = Justify.Center;
             frame.style.alignItems = Align.Center;
-            var name = UiKit.Label("", 24, UiKit.TextDim, bold: true);
+            var name = UiKit.Label("", 24, UiKit.TextDim, title: true);
             frame.Add(name);
             frame.Add(UiKit.Label(text("whipitup_viewer_unavailable"), 22, UiKit.TextDim));
             Action show = () =>
@@ -94,7 +95,7 @@ namespace WhipItUp.Ui
                 _image.style.left = 0; _image.style.top = 0; _image.style.right = 0; _image.style.bottom = 0;
                 frame.Add(_image);
 
-                _name = UiKit.Label("", 24, UiKit.Gold, bold: true);
+                _name = UiKit.Label("", 24, UiKit.Gold, title: true);
                 _name.style.position = Position.Absolute;
                 _name.style.left = 10; _name.style.top = 6;
                 _name.pickingMode = PickingMode.Ignore;
