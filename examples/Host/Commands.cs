@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Reflection;
 using BepInEx;
 using BepInEx.Configuration;
 using UnityEngine;
@@ -32,6 +33,7 @@ namespace Host
                 case "pick": Ui.Pick(w[1], w[2]); break;
                 case "drag": Ui.Drag(w[1], float.Parse(w[2], Inv), float.Parse(w[3], Inv), w.Count > 4 ? int.Parse(w[4], Inv) : 0); break;
                 case "wheel": Ui.Wheel(w[1], float.Parse(w[2], Inv)); Frame(); break;
+                case "hook": Hook(w[1], w.Skip(2).ToList()); break;
                 case "craft": Craft(w[1], w.Count > 2 ? int.Parse(w[2], Inv) : 1); break;
                 default: System.Console.WriteLine("unknown command '" + w[0] + "'"); break;
             }
@@ -112,6 +114,29 @@ namespace Host
             string station = r.m_craftingStation != null ? r.m_craftingStation.name + " " + r.m_minStationLevel : "no station";
             System.Console.WriteLine("craft: " + prefab + " quality " + quality + " at " + station + ": "
                 + string.Join(", ", r.m_resources.Select(q => q.GetAmount(quality) + " " + q.m_resItem.name)));
+        }
+
+        /// <summary>The test harness: the [TestHook] method of that name, its text arguments turned into the parameter types.</summary>
+        private static void Hook(string name, List<string> args)
+        {
+            MethodInfo m = Program.Loaded.Select(p => p.GetType().Assembly).Distinct()
+                .SelectMany(a => a.GetTypes()).SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
+                .FirstOrDefault(x => x.GetCustomAttributes().Any(a => a.GetType().Name == "TestHookAttribute" && (string)a.GetType().GetProperty("Name", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).GetValue(a) == name));
+            if (m == null) { System.Console.WriteLine("hook: no hook '" + name + "'"); return; }
+            ParameterInfo[] ps = m.GetParameters();
+            var values = new object[ps.Length];
+            for (int i = 0; i < ps.Length; i++)
+            {
+                if (i < args.Count) values[i] = Convert.ChangeType(args[i], ps[i].ParameterType, Inv);
+                else if (ps[i].HasDefaultValue) values[i] = ps[i].DefaultValue;
+                else { System.Console.WriteLine("hook: " + name + " needs " + ps.Length + " argument(s)"); return; }
+            }
+            try
+            {
+                object r = m.Invoke(null, values);
+                System.Console.WriteLine("hook: " + name + " = " + (r is IFormattable f ? f.ToString(null, Inv) : r is bool b ? (b ? "true" : "false") : r));
+            }
+            catch (TargetInvocationException e) { System.Console.WriteLine("hook: " + name + " threw " + e.InnerException.GetType().Name + ": " + e.InnerException.Message); }
         }
 
         /// <summary>Presses a key for one frame.</summary>
