@@ -13,7 +13,8 @@ namespace WhipItUp.Tests
                 "spawn Troll 2", "spawn Greydwarf 2.5", "give Paddle_V1", "equip Paddle_V1", "attack 1", "attack 2",
                 "give Flogger_V2", "equip Flogger_V2", "frames 5",
                 "give Whip_V1", "equip Whip_V1", "frames 60", "attack 1", "attack 1", "frames 200", "attack 2",
-                "equip Paddle_V1", "frames 3", "stand Whip_V1");
+                "equip Paddle_V1", "frames 3", "stand Whip_V1",
+                "give Whip_V2", "equip Whip_V2", "hook whipitup.arena", "frames 30", "attack 1");
         }
 
         private readonly string _o;
@@ -29,6 +30,37 @@ namespace WhipItUp.Tests
             using (var h = new HostRun(HostRun.Debug, bin)) o = h.Send("world").End();
             Directory.Delete(bin, true);
             Assert.Contains("ClipTools: slap: 'sfx_slap' peak 0.489, x2.01, 45 ms lead-in removed (0.300 s -> 0.255 s)", o);
+        }
+
+        [Fact]
+        public void ChangingASoundValueRebuildsTheClips()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "whipitup-snd-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            File.WriteAllBytes(Path.Combine(dir, "slap.wav"), Wav(44100, 0.3, 0.05, 0.4));
+            File.WriteAllText(Path.Combine(dir, "whipitup"), "AudioClip sfx_whoosh 0.2\nAudioClip sfx_slap slap.wav\n");
+            WhipItUp.Sounds.WeaponSounds.Load(UnityEngine.AssetBundle.LoadFromFile(Path.Combine(dir, "whipitup")));
+            var template = new UnityEngine.GameObject("sfx_template");
+            template.AddComponent<UnityEngine.AudioSource>();
+            template.AddComponent<ZSFX>();
+            var shared = new ItemDrop.ItemData.SharedData { m_startEffect = new EffectList { m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = template } } } };
+            WhipItUp.Sounds.WeaponSounds.Apply(shared, "Test", WhipItUp.Sounds.HitSound.Slap);
+            ZSFX slap = WhipItUp.Sounds.WeaponSounds.SlapPrefab.GetComponent<ZSFX>();
+            float before = Loudness(slap.m_audioClips[0]);
+            WhipItUp.ModSettings.SlapGain.Value = 2f;
+            float after = Loudness(slap.m_audioClips[0]);
+            WhipItUp.ModSettings.SlapGain.Reset();
+            Directory.Delete(dir, true);
+            Assert.True(after > before * 1.3f, "slap loudness " + before + " -> " + after);
+        }
+
+        private static float Loudness(UnityEngine.AudioClip c)
+        {
+            var data = new float[c.samples * c.channels];
+            c.GetData(data, 0);
+            float sum = 0f;
+            foreach (float v in data) sum += Math.Abs(v);
+            return sum;
         }
 
         // 16-bit mono: silence, then a decaying tone of the given peak.
@@ -110,6 +142,8 @@ namespace WhipItUp.Tests
             Assert.Contains("WhipMotion: Player -> keyed lash W", _o);
             Assert.Contains("CHECK ok: WhipMotion: keyed lash start vs the real lash start", _o);
             Assert.Contains("skipped - this swing's hit played its slap", _o);
+            Assert.Contains("WhipMotion: crack W", HostRun.After(_o, "attack 1", 3));
+            Assert.Contains("sound: sfx_whipitup_whip_slap(Clone)", HostRun.After(_o, "attack 1", 3));
         }
 
         [Fact]
