@@ -78,13 +78,15 @@ namespace Host
         private static void Equip(string prefab)
         {
             Player me = Me();
-            ItemDrop.ItemData item = me.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == prefab);
+            ItemDrop.ItemData item = Carried(me, prefab);
             if (item == null) { System.Console.WriteLine("equip: no " + prefab + " in the inventory (give it first)"); return; }
             if (!me.EquipItem(item)) { System.Console.WriteLine("equip: " + prefab + " cannot be held"); return; }
             GameObject held = me.GetComponent<VisEquipment>().GetRightItemInstance();
             System.Console.WriteLine("equip: " + prefab + " in the right hand");
             if (held != null) Tree(held.transform, "  ");
         }
+
+        private static ItemDrop.ItemData Carried(Player me, string prefab) => me.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == prefab);
 
         /// <summary>A hierarchy with each object's components, mesh and material.</summary>
         internal static void Tree(Transform t, string indent)
@@ -183,7 +185,7 @@ namespace Host
         private static void Stand(string prefab)
         {
             Player me = Me();
-            ItemDrop.ItemData item = me.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == prefab);
+            ItemDrop.ItemData item = Carried(me, prefab);
             if (item == null) { System.Console.WriteLine("stand: no " + prefab + " in the inventory (give it first)"); return; }
             GameObject go = GameWorld.Spawn("itemstand", me.transform.position + me.transform.forward * 2f + Vector3.up * 1.5f, Quaternion.LookRotation(-me.transform.forward));
             ItemStand stand = go.GetComponent<ItemStand>();

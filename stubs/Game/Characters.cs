@@ -305,8 +305,6 @@ public class Inventory
         m_inventory.Add(item);
         return item;
     }
-
-    public bool ContainsItemByName(string name) => m_inventory.Any(i => i.m_dropPrefab != null && i.m_dropPrefab.name == name);
 }
 
 /// <summary>What a character shows: the held item's attach part instantiated under the right hand.</summary>
@@ -403,19 +401,15 @@ public class ZNet : MonoBehaviour
 public static class ZInput
 {
     private static readonly HashSet<KeyCode> Down = new HashSet<KeyCode>();
-    private static readonly HashSet<KeyCode> Held = new HashSet<KeyCode>();
     private static float s_wheel;
 
-    public static void SimulateKey(KeyCode key) { Down.Add(key); Held.Add(key); }
-    public static void SimulateHold(KeyCode key, bool held) { if (held) Held.Add(key); else Held.Remove(key); }
+    public static void SimulateKey(KeyCode key) { Down.Add(key); }
     public static void SimulateWheel(float delta) { s_wheel = delta; }
     /// <summary>The end of a frame: presses and the wheel last one frame.</summary>
-    public static void EndFrame() { foreach (KeyCode k in Down) if (!Sticky.Contains(k)) Held.Remove(k); Down.Clear(); s_wheel = 0f; }
-    private static readonly HashSet<KeyCode> Sticky = new HashSet<KeyCode>();
-    public static void SetSticky(KeyCode key, bool on) { if (on) Sticky.Add(key); else Sticky.Remove(key); }
+    public static void EndFrame() { Down.Clear(); s_wheel = 0f; }
 
     public static bool GetKeyDown(KeyCode key) => Down.Contains(key);
-    public static bool GetKey(KeyCode key) => Held.Contains(key);
+    public static bool GetKey(KeyCode key) => Down.Contains(key);
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static float GetMouseScrollWheel() => s_wheel;
 }

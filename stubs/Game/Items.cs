@@ -221,8 +221,6 @@ public class Skills : MonoBehaviour
         float next = (s.m_level + 1f) * (s.m_level + 1f) * 0.05f + 0.5f;
         if (s.m_accumulator >= next) { s.m_level += 1f; s.m_accumulator = 0f; }
     }
-
-    public List<Skill> GetSkillList() => m_skillData.Values.ToList();
 }
 
 public class StatusEffect : ScriptableObject
@@ -242,7 +240,6 @@ public class StatusEffect : ScriptableObject
     public virtual void UpdateStatusEffect(float dt) { m_time += dt; }
     public virtual bool IsDone() => m_ttl > 0f && m_time > m_ttl;
     public virtual void Stop() { }
-    public float GetRemaningTime() => m_ttl - m_time;
     public StatusEffect Clone()
     {
         var c = (StatusEffect)MemberwiseClone();
@@ -301,8 +298,6 @@ public class EffectList
     }
 
     public EffectData[] m_effectPrefabs = new EffectData[0];
-
-    public bool HasEffects() => m_effectPrefabs != null && m_effectPrefabs.Any(e => e != null && e.m_enabled && e.m_prefab != null);
 
     /// <summary>Creates every enabled effect at the place.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]

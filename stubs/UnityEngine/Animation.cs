@@ -131,7 +131,6 @@ namespace UnityEngine
             _state = i;
             _time = float.IsNegativeInfinity(normalizedTime) ? 0f : normalizedTime;
         }
-        public void CrossFade(string state, float duration) => Play(state);
 
         public float GetFloat(int h) { float v; return _floats.TryGetValue(h, out v) ? v : 0f; }
         public float GetFloat(string n) => GetFloat(StringToHash(n));
@@ -144,7 +143,6 @@ namespace UnityEngine
         public bool GetBool(string n) => GetBool(StringToHash(n));
         public void SetBool(int h, bool v) => _bools[h] = v;
         public void SetBool(string n, bool v) => SetBool(StringToHash(n), v);
-        public void SetTrigger(string n) { }
 
         /// <summary>Advances the state by dt; a state that has played through goes back to the first state.</summary>
         public void Update(float dt)

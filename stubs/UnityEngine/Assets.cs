@@ -167,7 +167,6 @@ namespace UnityEngine
         public bool isPlaying => _playing && clip != null && time < clip.length;
         public void Play() { _playing = clip != null; time = 0f; }
         public void Stop() { _playing = false; }
-        public void PlayOneShot(AudioClip c) { clip = c; Play(); }
         private void Update() { if (_playing && clip != null) { time += Time.deltaTime * pitch; if (time >= clip.length) { if (loop) time = 0f; else _playing = false; } } }
     }
 

@@ -51,14 +51,10 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Cloner.Clone(original, null, false, Tuple.Create(position, rotation));
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Cloner.Clone(original, parent, false, Tuple.Create(position, rotation));
 
-        public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
         public static T[] FindObjectsOfType<T>() where T : Object => EngineLoop.AllComponents().OfType<T>().Where(c => c is Component k && k.gameObject.activeInHierarchy).ToArray();
-        public static T[] FindObjectsByType<T>(FindObjectsSortMode mode) where T : Object => FindObjectsOfType<T>();
 
         internal Object CloneShallowForAsset() { var o = (Object)MemberwiseClone(); o.Destroyed = false; typeof(Object).GetField("_id", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(o, ++_nextId); return o; }
     }
-
-    public enum FindObjectsSortMode { None, InstanceID }
 
     public class UnityException : Exception { public UnityException(string message) : base(message) { } }
 
@@ -138,8 +134,6 @@ namespace UnityEngine
             for (Transform t = transform; t != null; t = t.parent) list.AddRange(t.gameObject.GetComponents<T>());
             return list.ToArray();
         }
-
-        public static GameObject Find(string name) => EngineLoop.AllComponents().OfType<Transform>().Where(t => t.gameObject.activeInHierarchy && t.name == name).Select(t => t.gameObject).FirstOrDefault();
     }
 
     public class Component : Object
@@ -178,17 +172,7 @@ namespace UnityEngine
         internal void SetEnabledSilently(bool v) { _enabled = v; }
     }
 
-    public class MonoBehaviour : Behaviour
-    {
-        public void Invoke(string method, float time) => EngineLoop.Send(this, method);
-        public Coroutine StartCoroutine(IEnumerator routine) { EngineLoop.StartCoroutine(this, routine); return new Coroutine(); }
-        public void StopAllCoroutines() => EngineLoop.StopCoroutines(this);
-    }
-
-    public sealed class Coroutine { }
-    public class YieldInstruction { }
-    public sealed class WaitForSeconds : YieldInstruction { public readonly float Seconds; public WaitForSeconds(float s) { Seconds = s; } }
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
+    public class MonoBehaviour : Behaviour { }
 
     public class ScriptableObject : Object
     {
@@ -208,8 +192,6 @@ namespace UnityEngine
         public static float deltaTime = 1f / 60f;
         public static float unscaledTime;
         public static float unscaledDeltaTime = 1f / 60f;
-        public static float fixedDeltaTime = 0.02f;
-        public static float timeScale = 1f;
         public static int frameCount;
         public static float realtimeSinceStartup;
     }
@@ -225,8 +207,6 @@ namespace UnityEngine
     {
         public static string version = "0.221.4";
         public static bool isPlaying = true;
-        public static bool isBatchMode => false;
-        public static string persistentDataPath => System.IO.Directory.GetCurrentDirectory();
     }
 
     public static class Random
@@ -243,7 +223,6 @@ namespace UnityEngine
         private static readonly List<Component> Live = new List<Component>();
         private static readonly List<Object> PendingDestroy = new List<Object>();
         private static readonly Dictionary<(Type, string), MethodInfo> Messages = new Dictionary<(Type, string), MethodInfo>();
-        private static readonly List<(MonoBehaviour, Stack<IEnumerator>, float)> Routines = new List<(MonoBehaviour, Stack<IEnumerator>, float)>();
 
         internal static IEnumerable<Component> AllComponents() => Live.Where(c => c).ToArray();
         internal static void Register(Component c) => Live.Add(c);
@@ -338,29 +317,6 @@ namespace UnityEngine
             Live.RemoveAll(c => c.Destroyed);
         }
 
-        internal static void StartCoroutine(MonoBehaviour owner, IEnumerator r)
-        {
-            var s = new Stack<IEnumerator>();
-            s.Push(r);
-            Routines.Add((owner, s, 0f));
-            Step(Routines.Count - 1);
-        }
-        internal static void StopCoroutines(MonoBehaviour owner) => Routines.RemoveAll(x => ReferenceEquals(x.Item1, owner));
-        private static void Step(int i)
-        {
-            var (owner, stack, _) = Routines[i];
-            while (stack.Count > 0)
-            {
-                IEnumerator top = stack.Peek();
-                if (!top.MoveNext()) { stack.Pop(); continue; }
-                object y = top.Current;
-                if (y is IEnumerator inner) { stack.Push(inner); continue; }
-                Routines[i] = (owner, stack, y is WaitForSeconds w ? Time.time + w.Seconds : 0f);
-                return;
-            }
-            Routines[i] = (owner, stack, float.NaN);
-        }
-
         /// <summary>One frame: the clock advances by dt, then Start, Update and LateUpdate of every live behaviour run, then what was destroyed goes.</summary>
         public static void Frame(float dt)
         {
@@ -375,13 +331,6 @@ namespace UnityEngine
                 if (!b.Destroyed && b.isActiveAndEnabled && !b.Started) { b.Started = true; Send(b, "Start"); }
             foreach (Behaviour b in all)
                 if (!b.Destroyed && b.isActiveAndEnabled) Send(b, "Update");
-            for (int i = 0; i < Routines.Count; i++)
-            {
-                var (owner, _, wake) = Routines[i];
-                if (!owner || float.IsNaN(wake) || Time.time < wake) continue;
-                Step(i);
-            }
-            Routines.RemoveAll(x => !x.Item1 || float.IsNaN(x.Item3));
             foreach (Animator a in all.OfType<Animator>())
                 if (!a.Destroyed) a.Advance(dt);
             foreach (Behaviour b in all)

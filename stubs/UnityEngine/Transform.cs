@@ -6,10 +6,6 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public partial class GameObject
-    {
-    }
-
     public class Transform : Component, IEnumerable
     {
         [NonSerialized] private Transform _parent;
@@ -23,7 +19,6 @@ namespace UnityEngine
         public int childCount => Children.Count;
         public Transform GetChild(int i) => Children[i];
         public IEnumerator GetEnumerator() => Children.ToArray().GetEnumerator();
-        public int GetSiblingIndex() => _parent != null ? _parent.Children.IndexOf(this) : 0;
 
         public Vector3 localPosition { get { return _localPosition; } set { _localPosition = value; } }
         public Quaternion localRotation { get { return _localRotation; } set { _localRotation = value.Normalized(); } }
@@ -55,7 +50,6 @@ namespace UnityEngine
         private static float Div(float a, float b) => Math.Abs(b) < 1e-12f ? 0f : a / b;
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public Vector3 TransformVector(Vector3 v) => rotation * Vector3.Scale(lossyScale, v);
 
         public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
@@ -79,10 +73,6 @@ namespace UnityEngine
             if (p != null) p.Children.Add(this);
         }
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
-        public void LookAt(Vector3 target) { Vector3 d = target - position; if (d.sqrMagnitude > 1e-10f) rotation = Quaternion.LookRotation(d, Vector3.up); }
-        public void LookAt(Transform target) => LookAt(target.position);
-        public void Rotate(Vector3 axis, float angle) => localRotation = localRotation * Quaternion.AngleAxis(angle, axis);
-        public void Translate(Vector3 d) => position += rotation * d;
 
         public Transform Find(string n)
         {
@@ -90,6 +80,5 @@ namespace UnityEngine
             return null;
         }
         public bool IsChildOf(Transform p) { for (Transform t = this; t != null; t = t._parent) if (t == p) return true; return false; }
-        public void DetachChildren() { foreach (Transform c in Children.ToArray()) c.SetParent(null); }
     }
 }

@@ -141,8 +141,6 @@ namespace UnityEngine.UIElements
         internal bool Stopped;
         internal virtual bool Bubbles => true;
         public void StopPropagation() => Stopped = true;
-        public void StopImmediatePropagation() => Stopped = true;
-        public void PreventDefault() { }
     }
     public abstract class EventBase<T> : EventBase where T : EventBase<T>, new() { }
     public delegate void EventCallback<in T>(T evt);
@@ -211,7 +209,6 @@ namespace UnityEngine.UIElements
             _children.Add(child);
             if (Panel != null) child.Attach(Panel);
         }
-        public void Insert(int index, VisualElement child) { Add(child); _children.Remove(child); _children.Insert(Math.Min(index, _children.Count), child); }
         public void Remove(VisualElement child) { if (child != null && child.parent == this) child.RemoveFromHierarchy(); }
         public void Clear() { foreach (VisualElement c in _children.ToArray()) c.RemoveFromHierarchy(); }
         public void RemoveFromHierarchy()
@@ -235,7 +232,6 @@ namespace UnityEngine.UIElements
         public IEnumerable<VisualElement> Descendants() { foreach (VisualElement c in _children) { yield return c; foreach (VisualElement d in c.Descendants()) yield return d; } }
 
         public void RegisterCallback<T>(EventCallback<T> cb, TrickleDown td = TrickleDown.NoTrickleDown) where T : EventBase<T>, new() => _callbacks.Add((typeof(T), cb, td));
-        public void UnregisterCallback<T>(EventCallback<T> cb, TrickleDown td = TrickleDown.NoTrickleDown) where T : EventBase<T>, new() => _callbacks.RemoveAll(c => c.Item1 == typeof(T) && Equals(c.Item2, cb));
 
         /// <summary>Delivers an event: trickle-down callbacks from the root to the target, then the target's and its parents' own.</summary>
         public void SendEvent(EventBase e)
@@ -260,9 +256,7 @@ namespace UnityEngine.UIElements
         internal virtual void Default(EventBase e) { }
 
         public void MarkDirtyRepaint() { }
-        public void Focus() { if (Panel != null) Panel.SetFocus(this); }
         public void Blur() { if (Panel != null && Panel.Focused == this) Panel.SetFocus(null); }
-        public void SetEnabled(bool on) { }
 
         /// <summary>The element's own text for a listing (labels, buttons, fields).</summary>
         internal virtual string Text => null;

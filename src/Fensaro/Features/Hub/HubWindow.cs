@@ -147,10 +147,11 @@ namespace FensaroCore.Features.Hub
         // A label and two value cells side by side.
         private static VisualElement Cells(string label, string first, string second, Color color)
         {
-            VisualElement row = UiControls.Line(UiKit.Label(label, UiKit.FontSize, UiKit.TextDim), UiKit.Label(first, UiKit.FontSize, color), UiKit.Label(second, UiKit.FontSize, color));
-            row.Children().ElementAt(0).style.width = 260;
-            row.Children().ElementAt(1).style.width = 200;
-            return row;
+            Label name = UiKit.Label(label, UiKit.FontSize, UiKit.TextDim);
+            name.style.width = 260;
+            Label value = UiKit.Label(first, UiKit.FontSize, color);
+            value.style.width = 200;
+            return UiControls.Line(name, value, UiKit.Label(second, UiKit.FontSize, color));
         }
     }
 }
