@@ -11,7 +11,7 @@ namespace WhipItUp.Tests
             public readonly string Out = HostRun.Run(HostRun.Debug, "world", "key F6", "ui",
                 "pick Family Flogger", "pick Level 3", "click Details", "ui", "click Viewer", "ui",
                 "pick Family Whip", "drag whipitup-viewport-image 50 20", "drag whipitup-viewport-image 0 1000",
-                "drag whipitup-viewport-image 3000 0 1", "wheel whipitup-viewport 1", "wheel whipitup-viewport 30",
+                "drag whipitup-viewport-image 3000 0 1", "drag whipitup-viewport-image 3000 0 2", "wheel whipitup-viewport 1", "wheel whipitup-viewport 30",
                 "click Straight", "ui", "click Coiled", "click \"Reset view\"",
                 "pick Family Paddle", "pick Level 1", "click Details", "ui",
                 "key W", "wheel whipitup-viewport 1", "key Escape", "ui", "key W", "wheel world 1");
@@ -58,7 +58,8 @@ namespace WhipItUp.Tests
         {
             Assert.Contains("rotate drag ended (button 0 released), view yaw 0 deg, pitch 20 deg", _o);
             Assert.Contains("view yaw 0 deg, pitch 80 deg", _o);
-            Assert.Contains("pan drag ended (button 1 released), view yaw 0 deg, pitch 80 deg, zoom x1, pan (-0.8, 0, 0) view heights", _o);
+            Assert.DoesNotContain("(button 1, pointer", _o);
+            Assert.Contains("pan drag ended (button 2 released), view yaw 0 deg, pitch 80 deg, zoom x1, pan (-0.8, 0, 0) view heights", _o);
             Assert.Contains("ViewerOrbit: zoom 1 -> 1.2 (1 step(s), range 0.5..8)", _o);
             Assert.Contains("ViewerOrbit: zoom 1.2 -> 1.44 (1 step(s), range 0.5..8)", _o);
             Assert.Contains("drawn after reset button (yaw 20 deg, pitch 12 deg, zoom x1, pan (0, 0, 0) view heights)", _o);

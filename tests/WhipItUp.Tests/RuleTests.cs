@@ -41,7 +41,8 @@ namespace WhipItUp.Tests
             var hide = new Ladder.Ingredient("LeatherScraps", 10);
             Assert.Equal(10, Ladder.UpgradeAmount(hide, 1));
             Assert.Equal(5, Ladder.UpgradeAmount(hide, 2));
-            Assert.Equal(20, Ladder.UpgradeAmount(hide, 4));
+            Assert.Equal(15, Ladder.UpgradeAmount(hide, 4));
+            Assert.Equal(17, Ladder.UpgradeAmount(hide, 5));
             Assert.Equal(2, Ladder.UpgradeAmount(Ladder.Ingredients[0][3], 4));
             Assert.Throws<System.ArgumentOutOfRangeException>(() => Ladder.PrefabName("Whip", 8));
             Assert.Equal("FlametalNew", Ladder.Resolve(Ladder.Ingredients[5][3], n => n == "FlametalNew"));

@@ -369,7 +369,7 @@ namespace FensaroCore.Ui
                 }
             };
             m.input.RegisterCallback<FocusInEvent>(e => m.editing = true);
-            m.input.RegisterCallback<FocusOutEvent>(e => { m.editing = false; commit(); });
+            m.input.RegisterCallback<FocusOutEvent>(e => { if (!m.editing) return; m.editing = false; commit(); });
             m.input.RegisterCallback<KeyDownEvent>(e =>
             {
                 if (e.keyCode != KeyCode.Return && e.keyCode != KeyCode.KeypadEnter) return;

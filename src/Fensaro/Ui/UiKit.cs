@@ -83,6 +83,15 @@ internal static class UiKit
         if (_doc != null)
             UnityEngine.Object.DestroyImmediate(_doc.gameObject);
         _doc = null;
+        // Create makes the panel settings and the font assets anew, so these go with the panel.
+        var made = new List<UnityEngine.Object> { Settings, _titleAsset, _bodyAsset };
+        if (_bodyAsset != null && _bodyAsset.fallbackFontAssetTable != null)
+            made.AddRange(_bodyAsset.fallbackFontAssetTable);
+        foreach (UnityEngine.Object o in made)
+            if (o != null)
+                UnityEngine.Object.DestroyImmediate(o);
+        Settings = null;
+        _bodyAsset = _titleAsset = null;
     }
 
     private static void Create()

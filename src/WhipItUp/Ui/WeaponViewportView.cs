@@ -181,7 +181,7 @@ namespace WhipItUp.Ui
             // the cursor on right-mouse, and a drag under that has no working release.
             private void OnDown(PointerDownEvent e)
             {
-                if (e.button != 0 && e.button != 1) return;
+                if (e.button != 0 && e.button != 2) return;
                 if (_dragging)    // second button while a drag is live
                 {
                     UiLog.Verbose("WeaponViewportView: button " + e.button + " pressed during a "
@@ -190,7 +190,7 @@ namespace WhipItUp.Ui
                 }
 
                 _dragging = true;
-                _panning = e.button == 1;
+                _panning = e.button == 2;
                 _dragButton = e.button;
                 _pointer = e.pointerId;
                 _last = new Vector2(e.position.x, e.position.y);

@@ -135,7 +135,7 @@ namespace WhipItUp.Weapons
             float angle = Vector3.Angle(f, t);
             if (angle < 0.01f) return Quaternion.identity;
             Vector3 axis = Vector3.Cross(f, t);
-            if (axis.sqrMagnitude < 1e-4f || angle > 170f)
+            if (axis.sqrMagnitude < 1e-4f)
             {
                 Vector3 last = c.LastAxis[i];
                 axis = last.sqrMagnitude > 0.5f ? Vector3.ProjectOnPlane(last, f) : Vector3.Cross(f, Vector3.up);

@@ -227,10 +227,9 @@ namespace WhipItUp.Weapons
             }
 
             Vector3 axis = Vector3.Cross(a, b);
-            // Beyond 170 degrees the cross-product axis is replaced even when it is long enough.
-            // This way a link swinging past straight back keeps turning around the same side from
-            // frame to frame.
-            if (axis.sqrMagnitude < 0.0001f || angle > 170f)
+            // Only a cross product too short to use is replaced: any other axis would turn the
+            // bone past its link.
+            if (axis.sqrMagnitude < 0.0001f)
             {
                 Vector3 last = c.LastAxis[i];
                 // A stored axis has length 1, so the 0.5 threshold only separates set from unset.

@@ -44,7 +44,7 @@ namespace WhipItUp.Weapons
         {
             if (quality <= 1) return ingredient.Amount;
             if (ingredient.FlatUpgrade) return ingredient.AmountPerLevel;
-            double through = quality < MaxQuality ? quality - 1 : MaxQuality + (quality - MaxQuality) / 2.0;
+            double through = quality <= MaxQuality ? quality - 1 : MaxQuality - 1 + (quality - MaxQuality) / 2.0;
             return (int)Math.Floor(through * ingredient.AmountPerLevel);
         }
 

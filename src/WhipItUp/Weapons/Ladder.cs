@@ -118,11 +118,11 @@ namespace WhipItUp.Weapons
             }
 
             // Worked for LeatherScraps, where Amount 10 gives a per-level amount of 5. Quality 2
-            // is step 1 and asks for 5, quality 3 is step 2 and asks for 10, quality 4 is step 4
-            // and asks for 20, and quality 5 is step 4.5, which floors to 22.
-            float step = quality < MaxQuality
+            // is step 1 and asks for 5, quality 3 is step 2 and asks for 10, quality 4 is step 3
+            // and asks for 15, and quality 5 is step 3.5, which floors to 17.
+            float step = quality <= MaxQuality
                 ? quality - 1
-                : MaxQuality + (quality - MaxQuality) / 2f;
+                : MaxQuality - 1 + (quality - MaxQuality) / 2f;
             int value = (int)Math.Floor(step *
                 ingredient.AmountPerLevel);
             if (RuleLog.IsOn())

@@ -95,7 +95,7 @@ namespace WhipItUp.Weapons
             if (bundle == null)
             {
                 ModLog.Error("WeaponArt: no asset bundle - " + Family + " cannot be added (rebuild the bundle in Unity: Valheim > Build AssetBundles)");
-                return Mesh != null;   // a mesh from an earlier load is the last thing that worked, and is worth keeping
+                return Mesh != null && _albedo.Count == Ladder.Ranks;   // a mesh from an earlier load is the last thing that worked, and is worth keeping
             }
             _model = bundle.LoadAsset<GameObject>(Family);
             MeshFilter filter = _model != null ? _model.GetComponentInChildren<MeshFilter>(true) : null;

@@ -151,8 +151,8 @@ namespace WhipItUp.Weapons
             if (bundle == null)
             {
                 ModLog.Error($"WeaponArt: no asset bundle - {Family} cannot be added (rebuild the bundle in Unity: Valheim > Build AssetBundles)");
-                // The result then reflects only a mesh left by an earlier Load, if any.
-                return Mesh != null;
+                // The result then reflects what an earlier Load left, if any.
+                return Mesh != null && _albedo.Count == 7;
             }
             _model = bundle.LoadAsset<GameObject>(Family);
             // A mesh authored straight on the prefab stays a MeshFilter;

@@ -107,18 +107,22 @@ namespace WhipItUp.Weapons
             if (bundle != null)
                 foreach (AnimationClip c in bundle.LoadAllAssets<AnimationClip>())
                     if (c != null && c.name.StartsWith("Body_")) Clips[c.name] = c;
+            int found = 0;
             foreach (Slot slot in ClipMap)
             {
                 AnimationClip c;
                 if (Clips.TryGetValue(slot.Ours, out c))
+                {
+                    found++;
                     ModLog.Verbose("WhipAnimations: clip " + slot.Ours + " (replaces " + slot.Key + " s): " + c.length.ToString("0.000") + " s, " + c.frameRate.ToString() + " fps, humanMotion " + c.humanMotion.ToString() + ", " + c.events.Length.ToString() + " event(s) [" + string.Join(", ", Array.ConvertAll(c.events, (AnimationEvent e) => e.functionName + "@" + e.time.ToString("0.000"))) + "]");
+                }
                 else
                     ModLog.Warn("WhipAnimations: clip " + slot.Ours + " is not in the bundle (" + (bundle != null ? "rebuild it in Unity: Valheim > Set up WhipItUp animations, then Build AssetBundles" : "no bundle") + ") - " + slot.Key + " stays vanilla for the whip");
             }
 
             Lash = WhipLashFrames.Parse(ReadResource(LashResource), (string s) => ModLog.Verbose(s));
             ModLog.Verbose("WhipAnimations: loaded " + Clips.Count + " body clip(s) of " + ClipMap.Length + ", " + Lash.Count + " lash clip(s) of " + StateToLash.Count + ", enabled " + ModSettings.WhipCustomAnimations.Value);
-            return Clips.Count == ClipMap.Length && Lash.Count == StateToLash.Count;
+            return found == ClipMap.Length && Lash.Count == StateToLash.Count;
         }
 
         private static string ReadResource(string name)

@@ -245,11 +245,13 @@ internal static class WhipAnimations
 
         // Logs each slot's clip details or a warning. A missing clip only keeps that slot vanilla,
         // since OverrideFor skips slots whose clip was not loaded.
+        int found = 0;
         foreach (Slot s in ClipMap)
         {
             AnimationClip clip;
             if (Clips.TryGetValue(s.Ours, out clip))
             {
+                found++;
                 ModLog.Verbose("WhipAnimations: clip " + s.Ours + " (replaces " + s.Key + " s): "
                     + clip.length.ToString("0.000") + " s, " + clip.frameRate + " fps, humanMotion "
                     + clip.humanMotion + ", " + clip.events.Length + " event(s) ["
@@ -271,9 +273,9 @@ internal static class WhipAnimations
         ModLog.Verbose("WhipAnimations: loaded " + Clips.Count + " body clip(s) of " + ClipMap.Length
             + ", " + Lash.Count + " lash clip(s) of " + StateToLash.Count + ", enabled "
             + ModSettings.WhipCustomAnimations.Value);
-        // True when the number of loaded Body_ clips and the number of lash clips both equal their
-        // table sizes, here 4 and 4.
-        return Clips.Count == ClipMap.Length && Lash.Count == StateToLash.Count;
+        // True when every slot found its clip and the number of lash clips equals its table size,
+        // here 4 and 4.
+        return found == ClipMap.Length && Lash.Count == StateToLash.Count;
     }
 
     /// <summary>

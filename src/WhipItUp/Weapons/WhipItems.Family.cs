@@ -95,7 +95,7 @@ namespace WhipItUp.Weapons
             if (source == null || string.IsNullOrEmpty(source.m_attackAnimation))
             {
                 ModLog.Error($"WhipItems: '{GrabSource}' secondary not found - {name} has no attack 2");
-                return source != null;
+                return false;
             }
 
             var secondary = source.Clone();

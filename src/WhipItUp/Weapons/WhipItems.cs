@@ -142,7 +142,7 @@ namespace WhipItUp.Weapons
             if (template == null || string.IsNullOrEmpty(template.m_attackAnimation))
             {
                 ModLog.Error($"WhipItems: '{GrabSource}' secondary not found - {name} has no attack 2");
-                return template != null;
+                return false;
             }
             Attack grab = template.Clone();
             // Horizontal type and no projectile turn the donor's attack into a melee swing.

@@ -320,7 +320,7 @@ internal sealed class WhipMotion : MonoBehaviour, IFallDriver
         var t = (s - ringStart) / r; // radians around the circle, from the first ring point on
         var normal = Vector3.Cross(Vector3.up, axis.normalized).normalized;
         var side = Vector3.Cross(normal, Vector3.up);
-        return head + (normal * Mathf.Cos(t) - side * Mathf.Sin(t)) * r + Vector3.down * (0.02f * t);
+        return head - (side * Mathf.Cos(t) + normal * Mathf.Sin(t)) * r + Vector3.down * (0.02f * t);
     }
 
     private bool IsAttacking()

@@ -491,7 +491,7 @@ namespace WhipItUp.Weapons
             // the wrap circle is horizontal around the head.
             Vector3 perp = Vector3.Cross(Vector3.up, span.normalized);
             Vector3 x = perp.normalized, y = Vector3.Cross(x, Vector3.up);
-            Vector3 v = head + (x * Mathf.Cos(a) - y * Mathf.Sin(a)) * r + Vector3.down * (0.02f * a);
+            Vector3 v = head - (y * Mathf.Cos(a) + x * Mathf.Sin(a)) * r + Vector3.down * (0.02f * a);
             if (RuleLog.IsOn()) ModLog.Every("WhipMotion.GrabTarget:360", 2.0, $"WhipMotion.GrabTarget: returns {v} (line 360)");
             return v;
         }
