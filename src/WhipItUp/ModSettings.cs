@@ -172,7 +172,7 @@ namespace WhipItUp
         public static readonly Tunable<float> ViewerStartPitch = new Tunable<float>("Viewer", "StartPitch", 12f,
             -89f, 89f, "Degrees the default view (and Reset) looks down on the weapon.");
         public static readonly Tunable<float> ViewerPanSpeed = new Tunable<float>("Viewer", "PanSpeed", 1f,
-            0.2f, 3f, "How far the weapon moves per pixel you right-drag (x times; 1 = it follows the mouse exactly).");
+            0.2f, 3f, "How far the weapon moves per pixel you middle-drag (x times; 1 = it follows the mouse exactly).");
         public static readonly Tunable<float> ViewerPanLimit = new Tunable<float>("Viewer", "PanLimit", 0.8f,
             0f, 3f, "Farthest the weapon may be moved from the middle, in view heights at zoom 1 (0.8 = about half a weapon length).");
 

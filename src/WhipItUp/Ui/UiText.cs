@@ -16,7 +16,7 @@ namespace WhipItUp.Ui
             { "whipitup_family_paddle", "Paddle" },
             { "whipitup_family_flogger", "Flogger" },
             { "whipitup_family_whip", "Whip" },
-            { "whipitup_viewer_hint", "Drag to turn, right-drag to move, wheel to zoom" },
+            { "whipitup_viewer_hint", "Drag to turn, middle-drag to move, wheel to zoom" },
             { "whipitup_viewer_reset", "Reset view" },
             { "whipitup_viewer_coiled", "Coiled" },
             { "whipitup_viewer_straight", "Straight" },

@@ -94,10 +94,10 @@ namespace WhipItUp.Ui
         /// <summary>Default starting pitch.</summary>
         internal const float StartPitchDefault = 12f;
 
-        /// <summary>Slowest right-mouse pan the viewer allows, view heights per frame height of drag.</summary>
+        /// <summary>Slowest middle-mouse pan the viewer allows, view heights per frame height of drag.</summary>
         internal const float PanSpeedMin = 0.2f;
 
-        /// <summary>Fastest right-mouse pan, view heights per frame height of drag.</summary>
+        /// <summary>Fastest middle-mouse pan, view heights per frame height of drag.</summary>
         internal const float PanSpeedMax = 3f;
 
         /// <summary>
@@ -141,11 +141,11 @@ namespace WhipItUp.Ui
         /// <summary>Starting up/down angle, degrees.</summary>
         internal float StartPitch = StartPitchDefault;
 
-        /// <summary>Right-mouse drag multiplier - 1 = a view height per frame height of drag.</summary>
+        /// <summary>Middle-mouse drag multiplier - 1 = a view height per frame height of drag.</summary>
         internal float PanSpeed = PanSpeedDefault;
 
         /// <summary>
-        /// How far the right-mouse pan may take the model away from the look point, as a multiple
+        /// How far the middle-mouse pan may take the model away from the look point, as a multiple
         /// of the view height - so the model can never be slid out of the stage.
         /// </summary>
         internal float PanLimit = PanLimitDefault;
