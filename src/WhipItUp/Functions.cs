@@ -17,12 +17,12 @@ namespace WhipItUp
         // The skill exists while Flogger or Whip weapons are on.
         internal static bool SkillNeeded(bool flogger, bool whip) => flogger | whip;
 
-        // D-064: one toggle per weapon family decides that family's registration
+        // One toggle per weapon family decides that family's registration
         // and its effects; the master switches it off too.
         internal static bool FamilyOn(string family, bool paddle, bool flogger, bool whip)
         {
-            if (WhipItUp.Core.RuleLog.IsOn()) {
-                WhipItUp.Core.RuleLog.Verbose(string.Format("Functions.FamilyOn(family={0}, paddle={1}, flogger={2}, whip={3})", family, paddle, flogger, whip));
+            if (RuleLog.IsOn()) {
+                RuleLog.Verbose(string.Format("Functions.FamilyOn(family={0}, paddle={1}, flogger={2}, whip={3})", family, paddle, flogger, whip));
             }
             // Each name is compared with OrdinalIgnoreCase, so "whip" and "WHIP" both select the
             // whip value. The static string.Equals returns false for a null family instead of
@@ -50,7 +50,7 @@ namespace WhipItUp
             return false;
         }
 
-        // D-066 / D-067: the weapon viewer tab is shown while its toggle is on and
+        // The weapon viewer tab is shown while its toggle is on and
         // at least one weapon tab is enabled (the master is folded into both).
         internal static bool ViewerShown(bool viewer, bool paddle, bool flogger, bool whip) => viewer && paddle | flogger | whip;
     }

@@ -14,14 +14,11 @@ namespace WhipItUp.Ui
     /// arithmetic here is pure maths and is unit-tested without Unity.
     /// </para>
     /// <para>
-    /// The names keep the Armory words: <c>Zoom</c> is a multiplier on the DISTANCE, so above
-    /// <c>1</c> the camera is FARTHER away. <see cref="ViewerSettings.ZoomMin"/> and
-    /// <see cref="ViewerSettings.ZoomMax"/> are written so that the low end of the used range is the
+    /// The names keep the Armory words: <c>Zoom</c> is a magnification that divides the camera
+    /// DISTANCE, so above <c>1</c> the camera is CLOSER. <see cref="ViewerSettings.ZoomMin"/> and
+    /// <see cref="ViewerSettings.ZoomMax"/> bound it, so the high end of the used range is the
     /// tight view. <c>PanX</c>, <c>PanY</c> and <c>PanZ</c> are the pan offsets in view heights
     /// (see <see cref="Pan"/>).
-    /// </para>
-    /// <para>
-    /// See ../../../../nexus/viewer/SPEC.md, section 5.
     /// </para>
     /// </remarks>
     internal sealed class ViewerOrbit

@@ -22,28 +22,28 @@ namespace WhipItUp.Ui
         /// <summary>Default mouse rotate-speed, degrees per drag pixel.</summary>
         internal const float RotateSpeedDefault = 0.4f;
 
-        /// <summary>Least extra distance per wheel step - <c>Zoom *= ZoomStep</c>.</summary>
+        /// <summary>Least zoom factor per wheel step - <c>Zoom *= ZoomStep</c>.</summary>
         internal const float ZoomStepMin = 1.02f;
 
-        /// <summary>Most extra distance per wheel step.</summary>
+        /// <summary>Most zoom factor per wheel step.</summary>
         internal const float ZoomStepMax = 2f;
 
-        /// <summary>Default extra distance per wheel step.</summary>
+        /// <summary>Default zoom factor per wheel step.</summary>
         internal const float ZoomStepDefault = 1.2f;
 
-        /// <summary>Smallest allowed maximum zoom-out, multiplier on the frame depth.</summary>
+        /// <summary>Smallest allowed maximum zoom-in, a magnification of the settled view.</summary>
         internal const float ZoomMaxMin = 1f;
 
-        /// <summary>Largest allowed maximum zoom-out.</summary>
+        /// <summary>Largest allowed maximum zoom-in.</summary>
         internal const float ZoomMaxMax = 20f;
 
-        /// <summary>Default maximum zoom-out.</summary>
+        /// <summary>Default maximum zoom-in.</summary>
         internal const float ZoomMaxDefault = 8f;
 
-        /// <summary>Smallest allowed maximum zoom-in, multiplier on the frame depth.</summary>
+        /// <summary>Smallest allowed maximum zoom-out, a magnification of the settled view.</summary>
         internal const float ZoomMinMin = 0.2f;
 
-        /// <summary>Largest allowed maximum zoom-in (1 = the tightest default view).</summary>
+        /// <summary>Largest allowed maximum zoom-out (1 = the settled default view).</summary>
         internal const float ZoomMinMax = 1f;
 
         /// <summary>Default minimum zoom.</summary>
@@ -120,10 +120,10 @@ namespace WhipItUp.Ui
         /// <summary>Mouse zoom factor per wheel step, must be &gt; 1.</summary>
         internal float ZoomStep = ZoomStepDefault;
 
-        /// <summary>Maximum zoom-out as a multiple of the whole judged depth.</summary>
+        /// <summary>Maximum zoom-in as a magnification of the settled view.</summary>
         internal float ZoomMax = ZoomMaxDefault;
 
-        /// <summary>Maximum zoom-in limit, 1 = the settled default, below it closer.</summary>
+        /// <summary>Maximum zoom-out limit, 1 = the settled default, below it farther.</summary>
         internal float ZoomMin = ZoomMinDefault;
 
         /// <summary>Up/down tilt limit in degrees from level.</summary>

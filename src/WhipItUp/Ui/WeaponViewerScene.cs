@@ -31,7 +31,7 @@ namespace WhipItUp.Ui
             bool seen = cam != null && (cam.cullingMask & (1 << layer)) != 0;
             ModLog.Verbose("WeaponViewerScene: layer " + layer + " ('" + UnityEngine.LayerMask.LayerToName(layer) + "'), main camera " +
                 (cam != null ? "'" + cam.name + "' far clip " + cam.farClipPlane.ToString("0") + " m, sees the layer " + seen
-                    + ", rendering path " + cam.actualRenderingPath + " (deferred ignores light masks above 4 layers: D-077 F-1)" : "none") +
+                    + ", rendering path " + cam.actualRenderingPath + " (deferred ignores light masks above 4 layers)" : "none") +
                 " (the rig stands " + UnityEngine.Vector3.Distance(cam != null ? cam.transform.position : UnityEngine.Vector3.zero, WeaponViewerRig.Park).ToString("0") + " m away)");
             // The model factory builds from the weapon entry's family and rank and passes the
             // coiled flag through.

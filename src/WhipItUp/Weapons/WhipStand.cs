@@ -12,9 +12,9 @@ using UnityEngine;
 
 namespace WhipItUp.Weapons {
     /// <summary>
-    /// Helpers the whip item-stand display pose leans on (see WhipDisplay.cs):
-    ///  the board-laying lay lays the coiled whip flat ON its board - measured off the stand's own mesh -
-    ///  with the handle tilted off the board plane and the coil and grip centred in front of the board.
+    /// Helpers the whip item-stand display pose leans on: LayIntoBoard lays the coiled whip flat ON
+    ///  its board - measured off the stand's own mesh - with the handle tilted off the board plane
+    ///  and the coil and grip centred in front of the board.
     /// </summary>
     internal static class WhipStand {
         // headroom (m) the laid-flat coil keeps clear of the board's mesh
@@ -51,15 +51,15 @@ namespace WhipItUp.Weapons {
                 return Vector3.zero;
             }
 
-            Bounds chunk = board.sharedMesh.bounds;
-            Vector3 size = Vector3.Scale(chunk.size, board.transform.lossyScale);
+            Bounds boardBounds = board.sharedMesh.bounds;
+            Vector3 size = Vector3.Scale(boardBounds.size, board.transform.lossyScale);
             // Thinnest axis wins, ties going x before y before z; e.g. a scaled size of (1.2,
             // 0.04, 0.8) gives Vector3.up.
             Vector3 axis = size.x <= size.y && size.x <= size.z ? Vector3.right
                 : size.y <= size.z ? Vector3.up : Vector3.forward;
             Vector3 normal = board.transform.TransformDirection(axis).normalized;
-            Vector3 chunkCenter = board.transform.TransformPoint(chunk.center);
-            float depth = Vector3.Dot(transform.position - chunkCenter, normal);
+            Vector3 boardCenter = board.transform.TransformPoint(boardBounds.center);
+            float depth = Vector3.Dot(transform.position - boardCenter, normal);
             // Flipping makes the normal point toward the whip's side, so depth is always a
             // distance in front.
             if (depth < 0f) { normal = -normal; depth = -depth; }
@@ -104,7 +104,7 @@ namespace WhipItUp.Weapons {
             Vector3 middle = (transform.position + newForward * hLen + coilDir * coilRadius + transform.position) * 0.5f;
             // Shift that puts the grip-coil midpoint exactly depth in front of the board centre
             // along the normal.
-            Vector3 delta = chunkCenter + normal * depth - middle;
+            Vector3 delta = boardCenter + normal * depth - middle;
 
             transform.position += delta;
 
