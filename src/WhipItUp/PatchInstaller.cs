@@ -18,7 +18,7 @@ namespace WhipItUp
                 // n counts the methods that GetPatchedMethods reports for this instance's Harmony
                 // id, and that count goes into the summary line.
                 int n = 0;
-                foreach (System.Reflection.MethodBase m in harmony.GetPatchedMethods())
+                foreach (MethodBase m in harmony.GetPatchedMethods())
                 {
                     n++;
                     // A method without a declaring type prints as ".Name", because concatenating

@@ -111,9 +111,8 @@ namespace WhipItUp.Ui
                 _family = selection.Family;
                 _rank = selection.Rank;
             };
-            WeaponSelection r = selection;
-            if (RuleLog.IsOn()) ModLog.Verbose($"HubTabs.NewSelection: returns {r} (line 73)");
-            return r;
+            if (RuleLog.IsOn()) ModLog.Verbose($"HubTabs.NewSelection: returns {selection} (line 73)");
+            return selection;
         }
     }
 }

@@ -122,8 +122,8 @@ namespace WhipItUp.Ui
             }
 
             // The sum of the damage lines IS the attack's stagger.
-            float statton = 0f;
-            float statonMax = 0f;
+            float stagger = 0f;
+            float staggerMax = 0f;
             foreach (WeaponStats.DamageLine d in s.Damage)
             {
                 float one = d.Base * a.DamageMultiplier;
@@ -134,8 +134,8 @@ namespace WhipItUp.Ui
                 }
 
                 g.Add(text("whipitup_dmg_" + d.Type), Num(one), MaxText(one, top, q));
-                statton += one;
-                statonMax += top;
+                stagger += one;
+                staggerMax += top;
             }
 
             if (s.BleedPerSecond > 0f && s.BleedSeconds > 0f)
@@ -149,8 +149,8 @@ namespace WhipItUp.Ui
             g.Add(text("whipitup_row_knockback"), Num(s.AttackForce * a.ForceMultiplier), "");
             g.Add(
                 text("whipitup_row_stagger"),
-                Num(statton * a.StaggerMultiplier),
-                MaxText(statton * a.StaggerMultiplier, statonMax * a.StaggerMultiplier, q));
+                Num(stagger * a.StaggerMultiplier),
+                MaxText(stagger * a.StaggerMultiplier, staggerMax * a.StaggerMultiplier, q));
             g.Add(text("whipitup_row_stamina"), Num(a.Stamina), "");
             g.Add(text("whipitup_row_reach"), Num(a.Range) + " m", "");
             return g;

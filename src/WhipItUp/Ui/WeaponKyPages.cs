@@ -63,9 +63,8 @@ namespace WhipItUp.Ui
             // scene, so the rig and its layer are made only when that factory is called.
             pickers.Hosted(() => WeaponViewportView.Build(text, selection, () => WeaponViewerScene.Make(settings), settings, false));
             page.State = state.ToString();
-            KyPage r = page;
-            if (RuleLog.IsOn()) ModLog.Verbose($"WeaponKyPages.Viewer: returns {r} (line 48)");
-            return r;
+            if (RuleLog.IsOn()) ModLog.Verbose($"WeaponKyPages.Viewer: returns {page} (line 48)");
+            return page;
         }
 
         internal static KyPage Details()
@@ -82,9 +81,8 @@ namespace WhipItUp.Ui
             if (w == null)
             {
                 page.State = state.ToString();
-                KyPage rr = page;
-                if (RuleLog.IsOn()) ModLog.Verbose($"WeaponKyPages.Details: returns {rr} (line 61)");
-                return rr;
+                if (RuleLog.IsOn()) ModLog.Verbose($"WeaponKyPages.Details: returns {page} (line 61)");
+                return page;
             }
             KySection header = page.Section(w.Name);
             header.Note(w.Description);
@@ -95,9 +93,8 @@ namespace WhipItUp.Ui
             {
                 header.Note(text("whipitup_details_unavailable"));
                 page.State = state.ToString();
-                KyPage rr = page;
-                if (RuleLog.IsOn()) ModLog.Verbose($"WeaponKyPages.Details: returns {rr} (line 65)");
-                return rr;
+                if (RuleLog.IsOn()) ModLog.Verbose($"WeaponKyPages.Details: returns {page} (line 65)");
+                return page;
             }
             foreach (DetailGroup g in w.Groups)
             {
@@ -116,9 +113,8 @@ namespace WhipItUp.Ui
                 }
             }
             page.State = state.ToString();
-            KyPage result = page;
-            if (RuleLog.IsOn()) ModLog.Verbose($"WeaponKyPages.Details: returns {result} (line 79)");
-            return result;
+            if (RuleLog.IsOn()) ModLog.Verbose($"WeaponKyPages.Details: returns {page} (line 79)");
+            return page;
         }
     }
 }

@@ -36,7 +36,7 @@ namespace WhipItUp.Ui
         {
             // The prefab name comes from the ladder, so the lookup below works only when the
             // family and rank map to a prefab the ObjectDB actually holds.
-            string prefab = WhipItUp.Weapons.Ladder.PrefabName(family, rank);
+            string prefab = Ladder.PrefabName(family, rank);
             ObjectDB db = ObjectDB.instance;
             // ObjectDB.instance is null outside a loaded world; returning null instead of throwing
             // lets the catalog still list the level, just without numbers.
@@ -128,9 +128,8 @@ namespace WhipItUp.Ui
                     + (s.Attack2 != null ? LineText(s.Attack2) : "none") + ", block " + N(s.BlockPower) + " (+" + N(s.BlockPowerPerLevel) + "/level), parry x" + N(s.ParryBonus)
                     + ", deflection " + N(s.DeflectionForce) + " (+" + N(s.DeflectionForcePerLevel) + "/level), durability " + N(s.Durability) + " (+" + N(s.DurabilityPerLevel) + "/level)"
                     + ", station '" + s.Station + "' " + s.StationLevel + ", " + s.Ingredients.Count + " ingredient(s)");
-                WeaponStats r = s;
-                if (RuleLog.IsOn()) ModLog.Every("WeaponStatsReader.Read:75", 2, $"WeaponStatsReader.Read: returns {r} (line 75)");
-                return r;
+                if (RuleLog.IsOn()) ModLog.Every("WeaponStatsReader.Read:75", 2, $"WeaponStatsReader.Read: returns {s} (line 75)");
+                return s;
             }
             catch (NullReferenceException e)
             {

@@ -28,12 +28,12 @@ namespace WhipItUp.Weapons
             }
             // With a game pause of 0.1, a setting of 0.25 gives 0.1, a setting of -1 gives 0 and a
             // setting of 0.05 is kept as 0.05.
-            float out_ = Mathf.Clamp(setting, 0f, vanilla);
+            float clamped = Mathf.Clamp(setting, 0f, vanilla);
             if (RuleLog.IsOn())
             {
-                RuleLog.Every("HitStopMath.Duration:15", 2d, string.Format("HitStopMath.Duration: returns {0} (line 15)", out_));
+                RuleLog.Every("HitStopMath.Duration:15", 2d, string.Format("HitStopMath.Duration: returns {0} (line 15)", clamped));
             }
-            return out_;
+            return clamped;
         }
     }
 }

@@ -98,12 +98,12 @@ namespace WhipItUp.Weapons
             // and asks for the full Amount.
             if (quality <= 1)
             {
-                int base_ = ingredient.Amount;
+                int amount = ingredient.Amount;
                 if (RuleLog.IsOn())
                 {
-                    RuleLog.Verbose(string.Format("Ingredient.UpgradeAmount: returns {0} (line 113)", base_));
+                    RuleLog.Verbose(string.Format("Ingredient.UpgradeAmount: returns {0} (line 113)", amount));
                 }
-                return base_;
+                return amount;
             }
             // Flat ingredients ask for the same AmountPerLevel at every upgrade. A rank's metal
             // asks for 6 at quality 1 and then 2 at each later quality.
@@ -147,12 +147,12 @@ namespace WhipItUp.Weapons
                     rank, "rank is 1.." + Ranks);
             }
 
-            int out_ = rank - 1;
+            int index = rank - 1;
             if (RuleLog.IsOn())
             {
-                RuleLog.Every("Ingredient.Index:124", 2d, string.Format("Ingredient.Index: returns {0} (line 124)", out_));
+                RuleLog.Every("Ingredient.Index:124", 2d, string.Format("Ingredient.Index: returns {0} (line 124)", index));
             }
-            return out_;
+            return index;
         }
 
         public static string PrefabName(string family, int rank)
@@ -457,15 +457,15 @@ namespace WhipItUp.Weapons
             // Copies the input, with null taken as empty, so the caller's dictionary is never
             // modified. The indexer assignments then let En and Desc overwrite any key already
             // present instead of throwing as Add would.
-            var out_ = new Dictionary<string, string>(
+            var merged = new Dictionary<string, string>(
                 ui ?? new Dictionary<string, string>());
-            foreach (var entry in En) { out_[entry.Key] = entry.Value; }
-            foreach (var entry in Desc) { out_[entry.Key] = entry.Value; }
+            foreach (var entry in En) { merged[entry.Key] = entry.Value; }
+            foreach (var entry in Desc) { merged[entry.Key] = entry.Value; }
             if (RuleLog.IsOn())
             {
-                RuleLog.Verbose(string.Format("WeaponNames.MergeInto: returns {0} (line 76)", out_));
+                RuleLog.Verbose(string.Format("WeaponNames.MergeInto: returns {0} (line 76)", merged));
             }
-            return out_;
+            return merged;
         }
 
         // Display names.

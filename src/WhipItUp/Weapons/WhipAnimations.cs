@@ -219,7 +219,8 @@ internal static class WhipAnimations
         {
             if (o.Value != null && o.Value.name.StartsWith("Body_")) { n++; }
         }
-        { int _ret = n; if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Verbose($"Holder.ReplacedSlots: returns {_ret} (line 74)"); return _ret; }
+        if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Verbose($"Holder.ReplacedSlots: returns {n} (line 74)");
+        return n;
     }
 
     /// <summary>
@@ -446,7 +447,8 @@ internal static class WhipAnimations
                 + (h.Original != null ? h.Original.name : "null") + "' (" + Attached.Count
                 + " character(s) still attached)");
         }
-        { int _ret = done.Count; if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("Holder.Tick:176", 2d, $"Holder.Tick: returns {_ret} (line 176)"); return _ret; }
+        if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("Holder.Tick:176", 2d, $"Holder.Tick: returns {done.Count} (line 176)");
+        return done.Count;
     }
 
     /// <summary>
@@ -524,7 +526,9 @@ internal static class WhipAnimations
         ModLog.Verbose("WhipAnimations: " + who + " controller -> '" + controller.name + "', " + restored
             + " of " + layers + " layer state(s) and " + (FloatParams.Count + IntParams.Count + BoolParams.Count)
             + " parameter(s) carried over (layer 0 state " + (layers > 0 ? hashes[0].ToString() : "-") + ")");
-        { bool _ret = a.runtimeAnimatorController == controller; if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("Holder.Swap:219", 2d, $"Holder.Swap: returns {_ret} (line 219)"); return _ret; }
+        bool swapped = a.runtimeAnimatorController == controller;
+        if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("Holder.Swap:219", 2d, $"Holder.Swap: returns {swapped} (line 219)");
+        return swapped;
     }
 
     /// <summary>
@@ -548,15 +552,19 @@ internal static class WhipAnimations
     private static AnimatorOverrideController OverrideFor(RuntimeAnimatorController original)
     {
         AnimatorOverrideController ov;
-        if (Overrides.TryGetValue(original, out ov)) { { AnimatorOverrideController _ret = ov; if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("Holder.OverrideFor:233", 2d, $"Holder.OverrideFor: returns {_ret} (line 233)"); return _ret; } }
+        if (Overrides.TryGetValue(original, out ov))
+        {
+            if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("Holder.OverrideFor:233", 2d, $"Holder.OverrideFor: returns {ov} (line 233)");
+            return ov;
+        }
         ov = new AnimatorOverrideController(original);
         ov.name = original.name + "_WhipItUp";
         List<KeyValuePair<AnimationClip, AnimationClip>> entries =
             new List<KeyValuePair<AnimationClip, AnimationClip>>(ov.overridesCount);
         ov.GetOverrides(entries);
         int applied = 0;
-        HashSet<string> applied_slots = new HashSet<string>();
-        List<string> skipped_same_name = new List<string>();
+        HashSet<string> appliedSlots = new HashSet<string>();
+        List<string> skippedSameName = new List<string>();
         for (int i = 0; i < entries.Count; i++)
         {
             KeyValuePair<AnimationClip, AnimationClip> kv = entries[i];
@@ -570,7 +578,7 @@ internal static class WhipAnimations
                 {
                     foreach (Slot s in ClipMap)
                     {
-                        if (c.name == s.Name) { skipped_same_name.Add(c.name + " " + c.length.ToString("0.000") + " s"); }
+                        if (c.name == s.Name) { skippedSameName.Add(c.name + " " + c.length.ToString("0.000") + " s"); }
                     }
                 }
                 continue;
@@ -581,7 +589,7 @@ internal static class WhipAnimations
                 // The key stays the game's clip; the value is the replacement that ApplyOverrides
                 // installs.
                 entries[i] = new KeyValuePair<AnimationClip, AnimationClip>(c, ours);
-                applied_slots.Add(slot.Key);
+                appliedSlots.Add(slot.Key);
                 applied++;
                 ModLog.Verbose("WhipAnimations: slot " + c.name + " (" + c.length.ToString("0.000") + " s) -> " + ours.name);
             }
@@ -589,16 +597,16 @@ internal static class WhipAnimations
         // All entries are written back in one call, and the untouched ones keep their null
         // replacement.
         ov.ApplyOverrides(entries);
-        if (skipped_same_name.Count > 0)
+        if (skippedSameName.Count > 0)
         {
-            ModLog.Verbose("WhipAnimations: kept " + skipped_same_name.Count
-                + " other clip(s) with a whip clip's name but another length: " + string.Join(", ", skipped_same_name.ToArray()));
+            ModLog.Verbose("WhipAnimations: kept " + skippedSameName.Count
+                + " other clip(s) with a whip clip's name but another length: " + string.Join(", ", skippedSameName.ToArray()));
         }
-        // A slot missing from applied_slots means the controller has no clip of that name and
+        // A slot missing from appliedSlots means the controller has no clip of that name and
         // length, or the slot's bundle clip was not loaded.
         foreach (Slot s in ClipMap)
         {
-            if (!applied_slots.Contains(s.Key))
+            if (!appliedSlots.Contains(s.Key))
             {
                 ModLog.Warn("WhipAnimations: the game's controller '" + original.name
                     + "' has no clip '" + s.Name + "' of " + s.Length.ToString("0.000")
@@ -607,7 +615,8 @@ internal static class WhipAnimations
         }
         ModLog.Verbose("WhipAnimations: override of '" + original.name + "' made: " + applied + " clip slot(s) replaced of " + entries.Count);
         Overrides[original] = ov;
-        { AnimatorOverrideController _ret = ov; if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("Holder.OverrideFor:262", 2d, $"Holder.OverrideFor: returns {_ret} (line 262)"); return _ret; }
+        if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("Holder.OverrideFor:262", 2d, $"Holder.OverrideFor: returns {ov} (line 262)");
+        return ov;
     }
 
     /// <summary>

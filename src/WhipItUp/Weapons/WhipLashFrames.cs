@@ -87,8 +87,8 @@ namespace WhipItUp.Weapons
             {
                 line++;
                 string ln = raw.Trim();
-                bool notDropped = (ln.Length != 0 && ln[0] != '#');
-                if (notDropped)
+                bool hasContent = (ln.Length != 0 && ln[0] != '#');
+                if (hasContent)
                 {
                     if (ln.StartsWith("clip ", StringComparison.Ordinal))
                     {

@@ -300,9 +300,8 @@ namespace WhipItUp.Weapons
         {
             if (_standChecked == 1 && (_stand != null || Time.time < _standNextCheck))
             {
-                string r0 = _stand;
-                if (RuleLog.IsOn()) ModLog.Every("WhipMotion.StandName:222", 2.0, "WhipMotion.StandName: returns " + r0 + " (line 222)");
-                return r0;
+                if (RuleLog.IsOn()) ModLog.Every("WhipMotion.StandName:222", 2.0, "WhipMotion.StandName: returns " + _stand + " (line 222)");
+                return _stand;
             }
 
             // The previous answer, so the message below is logged only when the answer changes.
@@ -373,9 +372,8 @@ namespace WhipItUp.Weapons
             LastCoilDetail = "mismatch " + chains.LastMismatch.ToString("0.000") + " m (expected 0 +- " + CoilMismatchTolerance +
                              "), max bone turn " + chains.LastMaxTurn.ToString("0.0") + " deg (expected " +
                              expectedTurn.ToString("0.0") + " +- " + CoilTurnToleranceDeg + "), radius " + _coilRadiusUsed.ToString("0.000") + " m";
-            bool result = ok;
-            if (RuleLog.IsOn()) ModLog.Every("WhipMotion.LogCoilHealth:276", 2.0, $"WhipMotion.LogCoilHealth: returns {result} (line 276)");
-            return result;
+            if (RuleLog.IsOn()) ModLog.Every("WhipMotion.LogCoilHealth:276", 2.0, $"WhipMotion.LogCoilHealth: returns {ok} (line 276)");
+            return ok;
         }
 
         // Lays the coil's node positions (world) into _coil: from the root the nodes
@@ -505,9 +503,8 @@ namespace WhipItUp.Weapons
             Humanoid humanoid = _holder as Humanoid;
             if (humanoid != null && humanoid.IsOwner() && humanoid.InAttack())
             {
-                bool r0 = true;
-                if (RuleLog.IsOn()) ModLog.Every("WhipMotion.IsAttacking:368", 2.0, $"WhipMotion.IsAttacking: returns {r0} (line 368)");
-                return r0;
+                if (RuleLog.IsOn()) ModLog.Every("WhipMotion.IsAttacking:368", 2.0, $"WhipMotion.IsAttacking: returns {true} (line 368)");
+                return true;
             }
 
             // Otherwise scans every animator layer's current state and, during a transition, its
@@ -520,9 +517,8 @@ namespace WhipItUp.Weapons
                       (animator.IsInTransition(layer) &&
                        AttackStates.ContainsKey(animator.GetNextAnimatorStateInfo(layer).shortNameHash));
             }
-            bool r1 = hit;
-            if (RuleLog.IsOn()) ModLog.Every("WhipMotion.IsAttacking:374", 2.0, $"WhipMotion.IsAttacking: returns {r1} (line 374)");
-            return r1;
+            if (RuleLog.IsOn()) ModLog.Every("WhipMotion.IsAttacking:374", 2.0, $"WhipMotion.IsAttacking: returns {hit} (line 374)");
+            return hit;
         }
 
         /// <summary>
@@ -610,9 +606,9 @@ namespace WhipItUp.Weapons
             WhipLashFrames.Clip c = lash.Get(clip);
             // True when the clip changed or its time went backwards; that starts a new play and
             // resets the swing start time.
-            bool identical = clip != _lastKeyedClip || t < _lastKeyedT;
-            if (identical) _swingStart = Time.time;
-            float lastT = identical ? -1f : _lastKeyedT;
+            bool newPlay = clip != _lastKeyedClip || t < _lastKeyedT;
+            if (newPlay) _swingStart = Time.time;
+            float lastT = newPlay ? -1f : _lastKeyedT;
             _lastKeyedClip = clip;
             _lastKeyedT = t;
             // Fires only when the crack frame lies in (lastT, t]; example: crack 0.4, last 0.35,
