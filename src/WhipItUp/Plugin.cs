@@ -47,7 +47,7 @@ namespace WhipItUp
             // The delegate checks DebugLog for null because logging starts before ModSettings.Bind
             // has created that entry.
             ModLog.Init(Logger, ModName, delegate { return ModSettings.DebugLog != null && ModSettings.DebugLog.Value; });
-            ModLog.Info("WhipItUp 2.0.3" + " loaded (dll built " + File.GetLastWriteTime(Assembly.GetExecutingAssembly().Location).ToString("yyyy-MM-dd HH:mm:ss") + ")");
+            ModLog.Info(ModName + " " + ModVersion + " loaded (dll built " + File.GetLastWriteTime(Assembly.GetExecutingAssembly().Location).ToString("yyyy-MM-dd HH:mm:ss") + ")");
             RuleLog.Sink = ModLog.Verbose;
             RuleLog.DebugOn = delegate { return ModSettings.DebugLog != null && ModSettings.DebugLog.Value; };
 

@@ -11,7 +11,6 @@ using System.Collections.Generic;
 using System.Linq;
 using HarmonyLib;
 using FensaroCore.Common;
-using WhipItUp;
 using WhipItUp.Bootstrap;
 using WhipItUp.Weapons;
 using UnityEngine;
@@ -28,8 +27,8 @@ namespace WhipItUp.Testing
         /// World_WhipControllerState can read the player's animator without a reflection lookup on
         /// each run.
         /// </summary>
-        private static readonly HarmonyLib.AccessTools.FieldRef<Character, Animator> AnimatorRef =
-            HarmonyLib.AccessTools.FieldRefAccess<Character, Animator>("m_animator");
+        private static readonly AccessTools.FieldRef<Character, Animator> AnimatorRef =
+            AccessTools.FieldRefAccess<Character, Animator>("m_animator");
 
         private static string Startup_ConfigBound()
         {
@@ -87,7 +86,7 @@ namespace WhipItUp.Testing
             // Lazy: each call re-reads the toggles and rebuilds the names, so with Paddle and Whip
             // on it yields 14 names, the seven Paddle ranks first.
             foreach (string family in OnFamilies())
-                for (int rank = 1; rank <= 7; rank++)
+                for (int rank = 1; rank <= Ladder.Ranks; rank++)
                     yield return Ladder.PrefabName(family, rank);
         }
 
@@ -156,7 +155,7 @@ namespace WhipItUp.Testing
             float expected = ModSettings.WhipGrabDamage.Value;
             List<string> wrong = new List<string>();
             int checkedCount = 0;
-            for (int rank = 1; rank <= 7; rank++)
+            for (int rank = 1; rank <= Ladder.Ranks; rank++)
             {
                 // Whip names are built directly here rather than through Ladder.PrefabName, so
                 // this only checks names of the form Whip_V1 to Whip_V7.
@@ -276,7 +275,7 @@ namespace WhipItUp.Testing
                     // Amounts at qualities 1 to 4, joined as "q1/q2/q3/q4", so a match needs
                     // exactly "6/2/2/2".
                     string actual = req.GetAmount(1) + "/" + req.GetAmount(2) + "/" + req.GetAmount(3) + "/" + req.GetAmount(4);
-                    string expected = 6 + "/" + 2 + "/" + 2 + "/" + 2;
+                    string expected = Ladder.MetalBaseAmount + "/" + Ladder.MetalAmountPerLevel + "/" + Ladder.MetalAmountPerLevel + "/" + Ladder.MetalAmountPerLevel;
                     if (actual != expected)
                         wrong.Add(recipe.m_item.name + " " + req.m_resItem.name + " " + actual);
                 }
@@ -286,8 +285,8 @@ namespace WhipItUp.Testing
             string result = checkedCount == 0
                 ? "FAIL: no rank metal found in the WhipItUp recipes"
                 : wrong.Count == 0
-                    ? "PASS: " + checkedCount + " recipe(s), metal q1..q4 = " + 6 + "/" + 2 + "/"
-                        + 2 + "/" + 2 + " (" + flatRequirements + " flat requirement(s))"
+                    ? "PASS: " + checkedCount + " recipe(s), metal q1..q4 = " + Ladder.MetalBaseAmount + "/" + Ladder.MetalAmountPerLevel + "/"
+                        + Ladder.MetalAmountPerLevel + "/" + Ladder.MetalAmountPerLevel + " (" + flatRequirements + " flat requirement(s))"
                     : "FAIL: " + wrong.Count + " of " + checkedCount + " wrong (q1/q2/q3/q4): "
                         + string.Join(", ", wrong.Take(5).ToArray());
             ModLog.Verbose("InGameTests: World_MetalCostFlat -> " + result);
@@ -304,9 +303,9 @@ namespace WhipItUp.Testing
             // All families off yields SKIP even when nothing is missing.
             if (on.Count == 0)
                 return "SKIP: every weapon family is off in the config";
-            int expected = on.Count * 7;
+            int expected = on.Count * Ladder.Ranks;
             return missing.Count == 0
-                ? "PASS: all " + expected + " weapons (" + string.Join(", ", on.ToArray()) + " V1-V" + 7 + ") in " + where
+                ? "PASS: all " + expected + " weapons (" + string.Join(", ", on.ToArray()) + " V1-V" + Ladder.Ranks + ") in " + where
                 : "FAIL: " + missing.Count + " of " + expected + " missing in " + where + ": " + string.Join(", ", missing.ToArray());
         }
     }

@@ -56,8 +56,8 @@ namespace WhipItUp.Testing
         [TestHook("whipitup.tabRegistered")]
         private static bool TabRegistered(string id)
         {
-            // Looks the tab up under the mod's fixed id string.
-            return KyHub.HasTab("com.velvemex.WhipItUp", id);
+            // Looks the tab up under the mod's id.
+            return KyHub.HasTab(ProjectInfo.Guid, id);
         }
 
         // Run the mod's in-game checks (InGameTests) in the live world and return their summary.
@@ -190,7 +190,7 @@ namespace WhipItUp.Testing
             // Checks all three families regardless of their toggles, so the count shows what is
             // registered, for example "7: Whip_V1,...,Whip_V7" when only the whip is on.
             foreach (string family in new[] { "Paddle", "Flogger", "Whip" })
-                for (int rank = 1; rank <= 7; rank++)
+                for (int rank = 1; rank <= Ladder.Ranks; rank++)
                 {
                     string name = family + "_V" + rank;
                     if (ObjectDB.instance.GetItemPrefab(name) != null)

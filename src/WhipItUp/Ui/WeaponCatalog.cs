@@ -22,7 +22,7 @@ namespace WhipItUp.Ui
         /// <summary>
         /// Every family is taken to have exactly this many levels; rank runs from 1 to 7 inclusive.
         /// </summary>
-        private const int Ranks = 7;
+        private const int Ranks = Ladder.Ranks;
 
         internal static List<WeaponInfo> Build(Func<string, string> text, Action<string> log = null, Func<string, int, WeaponStats> stats = null, Func<string, bool> familyOn = null)
         {
@@ -65,9 +65,8 @@ namespace WhipItUp.Ui
             }
             // With two of three families on, for example, the count reads 14 weapons.
             if (log != null) log("WeaponCatalog: " + all.Count + " weapon(s) built (" + WeaponSelection.Families.Length + " families x " + Ranks + " ranks, off families left out), " + statted + " with details");
-            List<WeaponInfo> r = all;
-            if (RuleLog.IsOn()) RuleLog.Verbose($"WeaponCatalog.Build: returns {r} (line 45)");
-            return r;
+            if (RuleLog.IsOn()) RuleLog.Verbose($"WeaponCatalog.Build: returns {all} (line 45)");
+            return all;
         }
     }
 }

@@ -14,7 +14,7 @@ namespace WhipItUp.Weapons {
     /// </summary>
     [HarmonyPatch(typeof(Piece.Requirement), nameof(Piece.Requirement.GetAmount))]
     internal static class FlatUpgradePatch {
-        private const int PerLevel = 2;
+        private const int PerLevel = Ladder.MetalAmountPerLevel;
 
         [HarmonyPostfix]
         static void Postfix(Piece.Requirement __instance, int qualityLevel, ref int __result) {
@@ -58,7 +58,7 @@ namespace WhipItUp.Weapons {
         private static int RankOf(string prefab) {
             foreach (string family in new[] { "Paddle", "Flogger", "Whip" }) {
                 string head = family + "_V";
-                if (prefab.StartsWith(head) && int.TryParse(prefab.Substring(head.Length), out int pn) && pn >= 1 && pn <= 7) return pn;
+                if (prefab.StartsWith(head) && int.TryParse(prefab.Substring(head.Length), out int rank) && rank >= 1 && rank <= Ladder.Ranks) return rank;
             }
             return 0;
         }

@@ -117,10 +117,8 @@ namespace WhipItUp.Weapons
             };
             // The bleed comes straight off the rank's row; it does not grow
             // with quality.
-            var bleedEffect = Bleed.Create(name, bleed, Ladder.BleedSeconds)
-                as SE_WhipItUpBleed;
-            // The as-cast yields null if Bleed.Create returns some other type, and then the chance
-            // drops to 0 so no effect is tried on hit.
+            var bleedEffect = Bleed.Create(name, bleed, Ladder.BleedSeconds);
+            // A null result from Bleed.Create drops the chance to 0, so no effect is tried on hit.
             shared.m_attackStatusEffect = bleedEffect;
             shared.m_attackStatusEffectChance = bleedEffect != null
                 ? 1f : 0f;
@@ -130,10 +128,8 @@ namespace WhipItUp.Weapons
                 Ladder.BleedSeconds + " s (effect " + (bleedEffect != null
                 ? bleedEffect.name : "none") + ")");
             // Returns false when the slash value did not land or no bleed effect was made.
-            bool ok =
-                Mathf.Approximately(shared.m_damages.m_slash, blunt) &&
+            return Mathf.Approximately(shared.m_damages.m_slash, blunt) &&
                 bleedEffect != null;
-            return ok;
         }
 
         protected override void ApplyExtras(

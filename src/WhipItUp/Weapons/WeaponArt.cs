@@ -152,24 +152,24 @@ namespace WhipItUp.Weapons
             {
                 ModLog.Error($"WeaponArt: no asset bundle - {Family} cannot be added (rebuild the bundle in Unity: Valheim > Build AssetBundles)");
                 // The result then reflects what an earlier Load left, if any.
-                return Mesh != null && _albedo.Count == 7;
+                return Mesh != null && _albedo.Count == Ladder.Ranks;
             }
             _model = bundle.LoadAsset<GameObject>(Family);
             // A mesh authored straight on the prefab stays a MeshFilter;
             // a skinned one (the whip's articulated fall chains) is a SkinnedMeshRenderer.
-            var staticMeshes = _model?.GetComponentInChildren<MeshFilter>(true);
+            var staticFilter = _model?.GetComponentInChildren<MeshFilter>(true);
             // Both searches include inactive children. If the model has a MeshFilter and a
             // SkinnedMeshRenderer, Skinned is true while Mesh comes from the MeshFilter.
-            var staticRenderer = _model?.GetComponentInChildren<SkinnedMeshRenderer>(true);
-            Skinned = staticRenderer != null;
-            Mesh = staticMeshes != null ? staticMeshes.sharedMesh
-                : staticRenderer != null ? staticRenderer.sharedMesh
+            var skinnedRenderer = _model?.GetComponentInChildren<SkinnedMeshRenderer>(true);
+            Skinned = skinnedRenderer != null;
+            Mesh = staticFilter != null ? staticFilter.sharedMesh
+                : skinnedRenderer != null ? skinnedRenderer.sharedMesh
                 : null;
             if (Mesh == null) ModLog.Error($"WeaponArt: mesh '{Family}' is not in the bundle");
             else ModLog.Verbose($"WeaponArt: mesh '{Mesh.name}' {Mesh.vertexCount} verts, bounds {Mesh.bounds.size.ToString("F3")}");
 
             string lower = Family.ToLowerInvariant();
-            for (int r = 1; r <= 7; r++)
+            for (int r = 1; r <= Ladder.Ranks; r++)
             {
                 // A missing albedo skips the whole rank, including its icon lookup, so that rank
                 // never appears in either map.
@@ -191,10 +191,10 @@ namespace WhipItUp.Weapons
             if (_normal == null) ModLog.Warn($"WeaponArt: '{lower}_Normal' missing - {Family} will look flat");
             if (_metalGloss == null) ModLog.Warn($"WeaponArt: '{lower}_MetalGloss' missing - {Family} will have no metal shine");
 
-            ModLog.Verbose($"WeaponArt: {Family} loaded, {_albedo.Count} of 7 albedo(s), normal {_normal != null}, metal/gloss {_metalGloss != null}");
+            ModLog.Verbose($"WeaponArt: {Family} loaded, {_albedo.Count} of {Ladder.Ranks} albedo(s), normal {_normal != null}, metal/gloss {_metalGloss != null}");
             // Example: mesh found but only 6 albedos gives false, though those 6 ranks still pass
             // HasRank and can be applied.
-            return Mesh != null && _albedo.Count == 7;
+            return Mesh != null && _albedo.Count == Ladder.Ranks;
         }
 
         public bool HasRank(int rank) => _albedo.ContainsKey(rank);
@@ -236,9 +236,8 @@ namespace WhipItUp.Weapons
             source.AddComponent<MeshFilter>().sharedMesh = mesh ?? Mesh;
             // The material is shared with the item through sharedMaterial, not copied.
             source.AddComponent<MeshRenderer>().sharedMaterial = mat; // no collider - never a live weapon
-            GameObject result = source;
-            if (RuleLog.IsOn()) ModLog.Every("WeaponArt.CreateIconSource:201", 2.0, $"WeaponArt.CreateIconSource: returns {result} (line 201)");
-            return result;
+            if (RuleLog.IsOn()) ModLog.Every("WeaponArt.CreateIconSource:201", 2.0, $"WeaponArt.CreateIconSource: returns {source} (line 201)");
+            return source;
         }
 
         public bool Apply(GameObject prefab, int rank, Func<Vector3> rotation, Func<float> grip, Func<float> scale)

@@ -93,13 +93,13 @@ namespace WhipItUp.Weapons
         private void AddAll()
         {
             PrefabManager.OnVanillaPrefabsAvailable -= AddAll;
-            for (int rank = 1; rank <= 7; rank++)
+            for (int rank = 1; rank <= Ladder.Ranks; rank++)
             {
                 try { Add(rank); }
                 catch (Exception e) { ModLog.Error(Family + "Items: could not add " + Ladder.PrefabName(Family, rank) + ": " + e); }
             }
-            if (Items.Count < 7)
-                ModLog.Error(Family + "Items: only " + Items.Count + " of " + 7 + " added - see the errors above");
+            if (Items.Count < Ladder.Ranks)
+                ModLog.Error(Family + "Items: only " + Items.Count + " of " + Ladder.Ranks + " added - see the errors above");
             else
                 ModLog.Info(Family + "Items: " + Items.Count + " items added");
             foreach (string line in Ladder.Describe(Family, MainDamage))
@@ -162,19 +162,19 @@ namespace WhipItUp.Weapons
             int index = Ladder.Index(rank);
             bool damaged = ApplyDamage(shared, rank, name);
             float main = MainDamage(rank);
-            shared.m_maxQuality = 4;
+            shared.m_maxQuality = Ladder.MaxQuality;
             shared.m_maxDurability = Ladder.Durability(rank);
             shared.m_durabilityPerLevel = Ladder.DurabilityPerLevel;
             shared.m_attack.m_attackStamina = Ladder.Stamina[index];
             shared.m_attack.m_staggerMultiplier = Ladder.StaggerMultiplier(rank, main);
-            shared.m_attack.m_lastChainDamageMultiplier = 2f;
+            shared.m_attack.m_lastChainDamageMultiplier = Ladder.LastChainDamageMultiplier;
             shared.m_attackForce = Ladder.Knockback[index];
             shared.m_blockPower = Ladder.BlockArmor[index];
-            shared.m_timedBlockBonus = 2f;
+            shared.m_timedBlockBonus = Ladder.ParryBonus;
             shared.m_deflectionForce = Ladder.BlockForce[index];
             ConfigureSecondary(shared, rank, main, name);
             ModLog.Verbose(Family + "Items: " + name + " main damage " + main.ToString("0.#") + ", stagger " + Ladder.Stagger[index] + ", durability " + shared.m_maxDurability + ", attack 2 " + (shared.m_secondaryAttack != null && !string.IsNullOrEmpty(shared.m_secondaryAttack.m_attackAnimation) ? shared.m_secondaryAttack.m_attackAnimation : "none"));
-            return damaged && shared.m_maxQuality == 4;
+            return damaged && shared.m_maxQuality == Ladder.MaxQuality;
         }
 
         /// <summary>Attack 2 cloned from MaceEldner's secondary: stamina is the primary's ladder
@@ -198,15 +198,15 @@ namespace WhipItUp.Weapons
             shared.m_secondaryAttack = attack;
             BackhandRoll.RegisterItem(name);
             ModLog.Verbose(Family + "Items: " + name + " attack 2 = MaceEldner '" + attack.m_attackAnimation + "' (type " + attack.m_attackType + ", damage x" + attack.m_damageMultiplier + ", force x" + attack.m_forceMultiplier + ", stagger x" + sourceStagger + ", stamina " + attack.m_attackStamina.ToString("0.#") + ")");
-            return shared.m_secondaryAttack.m_attackAnimation == "mace_secondary";
+            return shared.m_secondaryAttack.m_attackAnimation == BackhandRoll.SecondaryState;
         }
 
         /// <summary>A standalone display model of a family weapon rank for the inspection viewer.
         /// Returns null when the family or its prefab is unknown or its art did not load.</summary>
         internal static GameObject CreateViewerModel(string family, int rank, bool coiled)
         {
-            WeaponFamily espelho;
-            if (family == null || !Registered.TryGetValue(family, out espelho) || espelho.Art == null)
+            WeaponFamily owner;
+            if (family == null || !Registered.TryGetValue(family, out owner) || owner.Art == null)
             {
                 ModLog.Verbose("WeaponFamily: viewer model asked for unknown family '" + family + "' (registered: " + string.Join(", ", Registered.Keys.ToArray()) + ")");
                 return null;
@@ -222,8 +222,8 @@ namespace WhipItUp.Weapons
             // The coiled pose is baked only for families with a coil switch.
             bool coiledBake = coiled && Ui.ViewerPose.HasSwitch(family);
             if (coiled && !coiledBake) ModLog.Verbose("WeaponFamily: viewer model of " + name + ": coiled asked but " + family + " has no coil switch - rest pose");
-            GameObject source = espelho.Art.CreateIconSource(prefab, name, coiledBake);
-            ModLog.Verbose("WeaponFamily: viewer model of " + name + (source != null ? " made from the item prefab (" + (coiledBake ? "coiled, the icon pose baked" : "rest pose") + ", skinned family " + espelho.Art.Skinned + ")" : " NOT made (no visual / material on the item prefab)"));
+            GameObject source = owner.Art.CreateIconSource(prefab, name, coiledBake);
+            ModLog.Verbose("WeaponFamily: viewer model of " + name + (source != null ? " made from the item prefab (" + (coiledBake ? "coiled, the icon pose baked" : "rest pose") + ", skinned family " + owner.Art.Skinned + ")" : " NOT made (no visual / material on the item prefab)"));
             return source;
         }
 

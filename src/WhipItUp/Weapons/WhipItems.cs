@@ -112,7 +112,7 @@ namespace WhipItUp.Weapons
             // damage type afterwards.
             shared.m_damages = new HitData.DamageTypes { m_slash = blunt };
             shared.m_damagesPerLevel = new HitData.DamageTypes { m_slash = Ladder.BluntPerLevel };
-            SE_WhipItUpBleed bleedEffect = Bleed.Create(name, bleed, 5f);
+            SE_WhipItUpBleed bleedEffect = Bleed.Create(name, bleed, Ladder.BleedSeconds);
             shared.m_attackStatusEffect = bleedEffect;
             // A null result from Bleed.Create sets the chance to 0, so hits never try to apply a
             // missing effect.
