@@ -36,7 +36,7 @@ namespace FensaroCore.Ui
             var lit = primary ? UiKit.Gold : UiKit.PanelHover;
             b.style.backgroundColor = fill;
             b.style.color = primary ? UiKit.OnDark : UiKit.Text;
-            b.style.fontSize = 21;
+            b.style.fontSize = UiKit.ButtonSize;
             UiKit.Borders(b, 1, UiKit.Border);
             UiKit.Radius(b, 4);
             UiKit.Pad(b, 6, 14);
@@ -63,7 +63,7 @@ namespace FensaroCore.Ui
             };
             b.style.backgroundColor = UiKit.Track;
             b.style.color = UiKit.Gold;
-            b.style.fontSize = 22;
+            b.style.fontSize = UiKit.FontSize;
             UiKit.Borders(b, 1, UiKit.Border);
             UiKit.Radius(b, 4);
             UiKit.Pad(b, 5, 10);
@@ -83,7 +83,7 @@ namespace FensaroCore.Ui
         internal static VisualElement Heading(string text)
         {
             var group = new VisualElement { style = { flexShrink = 0, marginTop = 16, marginBottom = 6 } };
-            var title = UiKit.Label(text.ToUpperInvariant(), 24, UiKit.Gold, true);
+            var title = UiKit.Label(text.ToUpperInvariant(), UiKit.SectionSize, UiKit.Gold, true);
             title.style.letterSpacing = 1.5f;
             group.Add(title);
             var rule = new VisualElement();
@@ -99,7 +99,7 @@ namespace FensaroCore.Ui
         /// </summary>
         internal static Label Note(string text)
         {
-            var label = UiKit.Label(text, 18, UiKit.TextDim, false);
+            var label = UiKit.Label(text, UiKit.SmallSize, UiKit.TextDim, false);
             label.style.whiteSpace = WhiteSpace.Normal;
             label.style.flexShrink = 0;
             label.style.marginTop = 2;
@@ -113,7 +113,7 @@ namespace FensaroCore.Ui
         internal static VisualElement Row(string label, VisualElement control)
         {
             var row = new VisualElement { style = { flexDirection = FlexDirection.Row, alignItems = Align.Center, flexShrink = 0, marginTop = 4, marginBottom = 4 } };
-            var name = UiKit.Label(label, 22, UiKit.Text, false);
+            var name = UiKit.Label(label, UiKit.FontSize, UiKit.Text, false);
             name.style.width = 170;
             name.style.flexShrink = 0;
             row.Add(name);
@@ -155,7 +155,7 @@ namespace FensaroCore.Ui
             field.style.marginTop = 0;
             field.style.marginBottom = 0;
             field.style.flexShrink = 0;
-            StyleInput(field, 22);
+            StyleInput(field, UiKit.FontSize);
             field.RegisterValueChangedCallback(e => { if (changed != null) changed(e.newValue); });
             return field;
         }
@@ -214,7 +214,7 @@ namespace FensaroCore.Ui
             UiKit.Fade(knob, "left", "background-color");
             sw.Add(knob);
             row.Add(sw);
-            row.Add(UiKit.Label(text, 22, UiKit.Text, false));
+            row.Add(UiKit.Label(text, UiKit.FontSize, UiKit.Text, false));
             // Rows draw their own hover because the row is the thing the cursor is over.
             row.RegisterCallback<PointerEnterEvent>(e => row.style.backgroundColor = UiKit.PanelLight);
             row.RegisterCallback<PointerLeaveEvent>(e => row.style.backgroundColor = Color.clear);
@@ -235,27 +235,27 @@ namespace FensaroCore.Ui
         /// </summary>
         private sealed class SliderState
         {
-            public float max;
-            public float min;
-            public float v;
-            public VisualElement fill;
-            public VisualElement handle;
-            public bool editing;
-            public TextField input;
-            public string format;
-            public Action<float> changed;
-            public VisualElement hit;
+            public float Max;
+            public float Min;
+            public float Value;
+            public VisualElement Fill;
+            public VisualElement Handle;
+            public bool Editing;
+            public TextField Input;
+            public string Format;
+            public Action<float> Changed;
+            public VisualElement Hit;
 
             // Moves the fill and handle to the value and, unless the box is being edited, shows
             // the value in it.
-            internal void paint()
+            internal void Paint()
             {
-                float at = this.max > this.min ? Mathf.InverseLerp(this.min, this.max, this.v) : 0f;
-                this.fill.style.width = Length.Percent(at * 100f);
-                this.handle.style.left = Length.Percent(at * 100f);
-                if (!this.editing)
+                float at = this.Max > this.Min ? Mathf.InverseLerp(this.Min, this.Max, this.Value) : 0f;
+                this.Fill.style.width = Length.Percent(at * 100f);
+                this.Handle.style.left = Length.Percent(at * 100f);
+                if (!this.Editing)
                 {
-                    this.input.SetValueWithoutNotify(this.v.ToString(this.format));
+                    this.Input.SetValueWithoutNotify(this.Value.ToString(this.Format));
                 }
             }
         }
@@ -267,88 +267,88 @@ namespace FensaroCore.Ui
         /// </summary>
         internal static VisualElement Slider(float min, float max, float value, string format, Action<float> changed)
         {
-            var m = new SliderState();
-            m.max = max;
-            m.min = min;
-            m.format = format;
-            m.changed = changed;
+            var slider = new SliderState();
+            slider.Max = max;
+            slider.Min = min;
+            slider.Format = format;
+            slider.Changed = changed;
             var area = new VisualElement { style = { flexDirection = FlexDirection.Row, alignItems = Align.Center, flexShrink = 0, minHeight = 34 } };
-            m.hit = new VisualElement();
-            m.hit.style.flexGrow = 1;
-            m.hit.style.height = 24;
-            m.hit.style.justifyContent = Justify.Center;
-            m.hit.style.marginRight = 10;
-            var trk = new VisualElement { pickingMode = PickingMode.Ignore };
-            trk.style.height = 6;
-            UiKit.Radius(trk, 3);
-            trk.style.backgroundColor = UiKit.Track;
-            UiKit.Borders(trk, 1, UiKit.Border);
-            m.hit.Add(trk);
-            m.fill = new VisualElement { pickingMode = PickingMode.Ignore };
-            m.fill.style.position = Position.Absolute;
-            m.fill.style.left = 0;
-            m.fill.style.top = 0;
-            m.fill.style.bottom = 0;
-            m.fill.style.backgroundColor = UiKit.GoldDim;
-            UiKit.Radius(m.fill, 3);
-            trk.Add(m.fill);
-            m.handle = new VisualElement { pickingMode = PickingMode.Ignore };
-            m.handle.style.position = Position.Absolute;
-            m.handle.style.top = 4;
-            m.handle.style.width = 16;
-            m.handle.style.height = 16;
-            m.handle.style.marginLeft = -8;
-            UiKit.Radius(m.handle, 8);
-            m.handle.style.backgroundColor = UiKit.Gold;
-            UiKit.Borders(m.handle, 1, UiKit.OnDark);
-            m.hit.Add(m.handle);
-            area.Add(m.hit);
-            m.input = new TextField
+            slider.Hit = new VisualElement();
+            slider.Hit.style.flexGrow = 1;
+            slider.Hit.style.height = 24;
+            slider.Hit.style.justifyContent = Justify.Center;
+            slider.Hit.style.marginRight = 10;
+            var track = new VisualElement { pickingMode = PickingMode.Ignore };
+            track.style.height = 6;
+            UiKit.Radius(track, 3);
+            track.style.backgroundColor = UiKit.Track;
+            UiKit.Borders(track, 1, UiKit.Border);
+            slider.Hit.Add(track);
+            slider.Fill = new VisualElement { pickingMode = PickingMode.Ignore };
+            slider.Fill.style.position = Position.Absolute;
+            slider.Fill.style.left = 0;
+            slider.Fill.style.top = 0;
+            slider.Fill.style.bottom = 0;
+            slider.Fill.style.backgroundColor = UiKit.GoldDim;
+            UiKit.Radius(slider.Fill, 3);
+            track.Add(slider.Fill);
+            slider.Handle = new VisualElement { pickingMode = PickingMode.Ignore };
+            slider.Handle.style.position = Position.Absolute;
+            slider.Handle.style.top = 4;
+            slider.Handle.style.width = 16;
+            slider.Handle.style.height = 16;
+            slider.Handle.style.marginLeft = -8;
+            UiKit.Radius(slider.Handle, 8);
+            slider.Handle.style.backgroundColor = UiKit.Gold;
+            UiKit.Borders(slider.Handle, 1, UiKit.OnDark);
+            slider.Hit.Add(slider.Handle);
+            area.Add(slider.Hit);
+            slider.Input = new TextField
             {
                 maxLength = 8
             };
-            m.input.style.width = 80;
-            m.input.style.flexShrink = 0;
-            m.input.style.marginLeft = 0;
-            m.input.style.marginRight = 0;
-            m.input.style.marginTop = 0;
-            m.input.style.marginBottom = 0;
-            StyleInput(m.input, 19);
-            area.Add(m.input);
-            m.v = Mathf.Clamp(value, m.min, m.max);
-            m.editing = false;
+            slider.Input.style.width = 80;
+            slider.Input.style.flexShrink = 0;
+            slider.Input.style.marginLeft = 0;
+            slider.Input.style.marginRight = 0;
+            slider.Input.style.marginTop = 0;
+            slider.Input.style.marginBottom = 0;
+            StyleInput(slider.Input, 19);
+            area.Add(slider.Input);
+            slider.Value = Mathf.Clamp(value, slider.Min, slider.Max);
+            slider.Editing = false;
             // Dragging: the pointer captures the hit strip, every move sets the value, and releasing
             // logs the final value. Capture keeps the drag alive outside the strip.
             // Sets the value, keeps it in range, repaints and reports it.
             Action<float, string> set = delegate(float nv, string how)
             {
-                m.v = Mathf.Clamp(nv, m.min, m.max);
-                m.paint();
-                if (m.changed != null) m.changed(m.v);
+                slider.Value = Mathf.Clamp(nv, slider.Min, slider.Max);
+                slider.Paint();
+                if (slider.Changed != null) slider.Changed(slider.Value);
             };
             Action<float> fromX = delegate(float x)
             {
-                float w = m.hit.resolvedStyle.width;
+                float w = slider.Hit.resolvedStyle.width;
                 if (w > 1f)
                 {
-                    set(Mathf.Lerp(m.min, m.max, Mathf.Clamp01(x / w)), "drag");
+                    set(Mathf.Lerp(slider.Min, slider.Max, Mathf.Clamp01(x / w)), "drag");
                 }
             };
-            m.hit.RegisterCallback<PointerDownEvent>(e =>
+            slider.Hit.RegisterCallback<PointerDownEvent>(e =>
             {
-                m.hit.CapturePointer(e.pointerId);
+                slider.Hit.CapturePointer(e.pointerId);
                 fromX(e.localPosition.x);
                 e.StopPropagation();
             });
-            m.hit.RegisterCallback<PointerMoveEvent>(e =>
+            slider.Hit.RegisterCallback<PointerMoveEvent>(e =>
             {
-                if (m.hit.HasPointerCapture(e.pointerId)) fromX(e.localPosition.x);
+                if (slider.Hit.HasPointerCapture(e.pointerId)) fromX(e.localPosition.x);
             });
-            m.hit.RegisterCallback<PointerUpEvent>(e =>
+            slider.Hit.RegisterCallback<PointerUpEvent>(e =>
             {
-                if (!m.hit.HasPointerCapture(e.pointerId)) return;
-                m.hit.ReleasePointer(e.pointerId);
-                UiLog.Verbose("Ui: slider set to " + m.v.ToString(m.format));
+                if (!slider.Hit.HasPointerCapture(e.pointerId)) return;
+                slider.Hit.ReleasePointer(e.pointerId);
+                UiLog.Verbose("Ui: slider set to " + slider.Value.ToString(slider.Format));
             });
             // Typing: while the box has focus, repaints leave its text alone; the number is read
             // back once focus leaves or Enter is pressed.
@@ -357,28 +357,28 @@ namespace FensaroCore.Ui
             Action commit = delegate()
             {
                 float parsed;
-                if (float.TryParse((m.input.value ?? "").Trim().Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out parsed))
+                if (float.TryParse((slider.Input.value ?? "").Trim().Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out parsed))
                 {
                     set(parsed, "typed");
-                    UiLog.Verbose("Ui: slider typed " + m.v.ToString(m.format));
+                    UiLog.Verbose("Ui: slider typed " + slider.Value.ToString(slider.Format));
                 }
                 else
                 {
-                    UiLog.Verbose("Ui: slider input '" + m.input.value + "' is not a number, kept " + m.v.ToString(m.format));
-                    m.paint();
+                    UiLog.Verbose("Ui: slider input '" + slider.Input.value + "' is not a number, kept " + slider.Value.ToString(slider.Format));
+                    slider.Paint();
                 }
             };
-            m.input.RegisterCallback<FocusInEvent>(e => m.editing = true);
-            m.input.RegisterCallback<FocusOutEvent>(e => { if (!m.editing) return; m.editing = false; commit(); });
-            m.input.RegisterCallback<KeyDownEvent>(e =>
+            slider.Input.RegisterCallback<FocusInEvent>(e => slider.Editing = true);
+            slider.Input.RegisterCallback<FocusOutEvent>(e => { if (!slider.Editing) return; slider.Editing = false; commit(); });
+            slider.Input.RegisterCallback<KeyDownEvent>(e =>
             {
                 if (e.keyCode != KeyCode.Return && e.keyCode != KeyCode.KeypadEnter) return;
                 e.StopPropagation();
-                m.editing = false;
+                slider.Editing = false;
                 commit();
-                m.input.Blur();
+                slider.Input.Blur();
             });
-            m.paint();
+            slider.Paint();
             return area;
         }
 
@@ -418,10 +418,9 @@ namespace FensaroCore.Ui
                 UiKit.Pad(list, 4, 4);
                 var scroll = new UiScroll("drop-down");
                 list.Add(scroll.Root);
-                foreach (var o in options)
+                foreach (var option in options)
                 {
-                    var option = o;
-                    var item = UiKit.Label(label(option), 22, option == cur ? UiKit.Gold : UiKit.Text, false);
+                    var item = UiKit.Label(label(option), UiKit.FontSize, option == cur ? UiKit.Gold : UiKit.Text, false);
                     item.pickingMode = PickingMode.Position;
                     item.style.height = 36;
                     item.style.unityTextAlign = TextAnchor.MiddleLeft;
@@ -485,15 +484,15 @@ namespace FensaroCore.Ui
         {
             // The picker's mutable state and its actions, shared with the handlers below.
             var pick = new ColorState();
-            pick.changed = changed;
+            pick.Changed = changed;
             var row = new VisualElement();
             row.style.flexShrink = 0;
-            if (!ColorUtility.TryParseHtmlString(hex ?? "#FFFFFF", out pick.c)) pick.c = Color.white;
-            pick.preview = new VisualElement();
-            pick.preview.style.height = 26;
-            UiKit.Radius(pick.preview, 4);
-            UiKit.Borders(pick.preview, 1, UiKit.Border);
-            row.Add(pick.preview);
+            if (!ColorUtility.TryParseHtmlString(hex ?? "#FFFFFF", out pick.Current)) pick.Current = Color.white;
+            pick.Preview = new VisualElement();
+            pick.Preview.style.height = 26;
+            UiKit.Radius(pick.Preview, 4);
+            UiKit.Borders(pick.Preview, 1, UiKit.Border);
+            row.Add(pick.Preview);
             var box = new VisualElement();
             box.style.flexDirection = FlexDirection.Row;
             box.style.flexWrap = Wrap.Wrap;
@@ -501,15 +500,14 @@ namespace FensaroCore.Ui
             box.style.marginTop = 8;
             box.style.marginBottom = 4;
             row.Add(box);
-            pick.sliders = new VisualElement();
-            pick.sliders.style.flexShrink = 0;
-            row.Add(pick.sliders);
-            pick.field = null;
+            pick.Sliders = new VisualElement();
+            pick.Sliders.style.flexShrink = 0;
+            row.Add(pick.Sliders);
+            pick.Field = null;
             foreach (var h in Palette)
             {
-                var hglobal = h;
                 Color pc;
-                ColorUtility.TryParseHtmlString(hglobal, out pc);
+                ColorUtility.TryParseHtmlString(h, out pc);
                 var sw = new VisualElement();
                 sw.style.width = 28;
                 sw.style.height = 28;
@@ -522,92 +520,92 @@ namespace FensaroCore.Ui
                 sw.RegisterCallback<PointerLeaveEvent>(e => UiKit.Borders(sw, 1, UiKit.Border));
                 sw.RegisterCallback<PointerDownEvent>(e =>
                 {
-                    pick.c = pc;
-                    pick.buildSliders();
-                    pick.draw(false);
+                    pick.Current = pc;
+                    pick.BuildSliders();
+                    pick.Draw(false);
                 });
                 box.Add(sw);
             }
-            pick.field = TextField("#" + ColorUtility.ToHtmlStringRGB(pick.c), 7, new System.Action<string>(pick.typed));
-            pick.field.style.width = 130;
-            pick.field.style.flexGrow = 0;
-            var hexRow = Row("Hex", pick.field);
-            pick.field.style.flexGrow = 0;
+            pick.Field = TextField("#" + ColorUtility.ToHtmlStringRGB(pick.Current), 7, new System.Action<string>(pick.Typed));
+            pick.Field.style.width = 130;
+            pick.Field.style.flexGrow = 0;
+            var hexRow = Row("Hex", pick.Field);
+            pick.Field.style.flexGrow = 0;
             row.Add(hexRow);
-            pick.buildSliders();
-            pick.preview.style.backgroundColor = pick.c;
-            set = new System.Action<string>(pick.set);
+            pick.BuildSliders();
+            pick.Preview.style.backgroundColor = pick.Current;
+            set = new System.Action<string>(pick.Set);
             return row;
         }
 
         private sealed class ColorState
         {
-            public Color c;
-            public VisualElement preview;
-            public TextField field;
-            public Action<string> changed;
-            public VisualElement sliders;
+            public Color Current;
+            public VisualElement Preview;
+            public TextField Field;
+            public Action<string> Changed;
+            public VisualElement Sliders;
 
-            internal void draw(bool fromField)
+            internal void Draw(bool fromField)
             {
-                var hex = "#" + ColorUtility.ToHtmlStringRGB(this.c);
-                this.preview.style.backgroundColor = this.c;
-                if (!fromField && this.field != null)
+                var hex = "#" + ColorUtility.ToHtmlStringRGB(this.Current);
+                this.Preview.style.backgroundColor = this.Current;
+                if (!fromField && this.Field != null)
                 {
-                    this.field.SetValueWithoutNotify(hex);
+                    this.Field.SetValueWithoutNotify(hex);
                 }
 
-                if (this.changed != null)
+                if (this.Changed != null)
                 {
-                    this.changed(hex);
+                    this.Changed(hex);
                 }
             }
 
-            internal void buildSliders()
+            internal void BuildSliders()
             {
-                this.sliders.Clear();
-                this.sliders.Add(UiControls.Row("Red", UiControls.Slider(0, 255, this.c.r * 255f, "0", delegate(float v)
+                this.Sliders.Clear();
+                this.Sliders.Add(UiControls.Row("Red", UiControls.Slider(0, 255, this.Current.r * 255f, "0", delegate(float v)
                 {
-                    this.c.r = v / 255f;
-                    this.draw(false);
+                    this.Current.r = v / 255f;
+                    this.Draw(false);
                 })));
-                this.sliders.Add(UiControls.Row("Green", UiControls.Slider(0, 255, this.c.g * 255f, "0", delegate(float v)
+                this.Sliders.Add(UiControls.Row("Green", UiControls.Slider(0, 255, this.Current.g * 255f, "0", delegate(float v)
                 {
-                    this.c.g = v / 255f;
-                    this.draw(false);
+                    this.Current.g = v / 255f;
+                    this.Draw(false);
                 })));
-                this.sliders.Add(UiControls.Row("Blue", UiControls.Slider(0, 255, this.c.b * 255f, "0", delegate(float v)
+                this.Sliders.Add(UiControls.Row("Blue", UiControls.Slider(0, 255, this.Current.b * 255f, "0", delegate(float v)
                 {
-                    this.c.b = v / 255f;
-                    this.draw(false);
+                    this.Current.b = v / 255f;
+                    this.Draw(false);
                 })));
             }
 
-            internal void typed(string v)
+            internal void Typed(string v)
             {
                 Color parsed;
                 if (v.TrimStart('#').Length != 6 || !ColorUtility.TryParseHtmlString(v.StartsWith("#") ? v : "#" + v, out parsed)) return;
-                if (ColorUtility.ToHtmlStringRGB(parsed) == ColorUtility.ToHtmlStringRGB(this.c))
+                if (ColorUtility.ToHtmlStringRGB(parsed) == ColorUtility.ToHtmlStringRGB(this.Current))
                 {
                     UiLog.Verbose("Ui: colour hex " + v + " = current colour, sliders kept");
                     return;
                 }
 
-                this.c = parsed;
-                this.buildSliders();
-                this.draw(true);
+                this.Current = parsed;
+                this.BuildSliders();
+                this.Draw(true);
                 UiLog.Verbose("Ui: colour typed " + v + ", sliders set");
             }
 
-            internal void set(string h)
+            internal void Set(string h)
             {
                 Color applied;
                 if (ColorUtility.TryParseHtmlString(h, out applied))
                 {
-                    this.c = applied;
-                    this.buildSliders();
-                    this.field.SetValueWithoutNotify(h);
-                    this.preview.style.backgroundColor = this.c;
+                    this.Current = applied;
+                    this.BuildSliders();
+                    this.Field.SetValueWithoutNotify(h);
+                    this.Preview.style.backgroundColor = this.Current;
                 }
             }
         }
