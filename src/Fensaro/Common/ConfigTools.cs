@@ -27,7 +27,7 @@ namespace FensaroCore.Common
         }
 
         /// <summary>
-        /// Fixes the comma decimal points that Config System cannot see.
+        /// Fixes the comma decimal points that BepInEx cannot read.
         /// </summary>
         internal static int ApplyCommaFix(ConfigFile c, string[] lines)
         {

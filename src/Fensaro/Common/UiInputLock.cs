@@ -55,7 +55,7 @@ namespace FensaroCore.Common
             Cursor.lockState = CursorLockMode.None;
             Cursor.visible = true;
             FensaroCore.Ui.UiLog.Verbose("UiInputLock: held by '" + who + "' (" + Holders.Count + " holder(s))");
-            return Holders.Contains(who);   // True when recovered: this holder is counted now.
+            return Holders.Contains(who);   // True when this holder is counted now.
         }
 
         /// <summary>
@@ -66,7 +66,7 @@ namespace FensaroCore.Common
             int before = Holders.Count;
             Holders.Remove(who);
             if (before != Holders.Count) FensaroCore.Ui.UiLog.Verbose("UiInputLock: released by '" + who + "' (" + Holders.Count + " holder(s) left)");
-            return !Holders.Contains(who);   // True when recovered: no holder by this name.
+            return !Holders.Contains(who);   // True when no holder by this name is left.
         }
 
         // Reports TextInput as visible while a menu holds the lock, so the game treats input as taken.

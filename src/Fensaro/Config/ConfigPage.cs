@@ -23,9 +23,8 @@ namespace FensaroCore.Config
             foreach (var group in config.Keys.Select(k => config[k]).GroupBy(e => e.Definition.Section).OrderBy(g => g.Key, StringComparer.Ordinal))
             {
                 KySection s = page.Section(group.Key);
-                foreach (ConfigEntryBase e in group)
+                foreach (ConfigEntryBase entry in group)
                 {
-                    ConfigEntryBase entry = e;
                     IList<string> listed = Listed(entry);
                     if (listed != null)
                         s.Choice(entry.Definition.Key, listed.Select(v => new KyChoice(v, v)).ToList(), entry.GetSerializedValue(), v => Write(entry, v));
