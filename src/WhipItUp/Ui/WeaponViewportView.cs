@@ -49,9 +49,9 @@ namespace WhipItUp.Ui
         {
             frame.style.justifyContent = Justify.Center;
             frame.style.alignItems = Align.Center;
-            var name = UiKit.Label("", 24, UiKit.TextDim, title: true);
+            var name = UiKit.Label("", UiKit.SectionSize, UiKit.TextDim, title: true);
             frame.Add(name);
-            frame.Add(UiKit.Label(text("whipitup_viewer_unavailable"), 22, UiKit.TextDim));
+            frame.Add(UiKit.Label(text("whipitup_viewer_unavailable"), UiKit.FontSize, UiKit.TextDim));
             Action show = () =>
             {
                 WeaponInfo w = selection.Current;
@@ -95,13 +95,13 @@ namespace WhipItUp.Ui
                 _image.style.left = 0; _image.style.top = 0; _image.style.right = 0; _image.style.bottom = 0;
                 frame.Add(_image);
 
-                _name = UiKit.Label("", 24, UiKit.Gold, title: true);
+                _name = UiKit.Label("", UiKit.SectionSize, UiKit.Gold, title: true);
                 _name.style.position = Position.Absolute;
                 _name.style.left = 10; _name.style.top = 6;
                 _name.pickingMode = PickingMode.Ignore;
                 frame.Add(_name);
 
-                var hint = UiKit.Label(text("whipitup_viewer_hint"), 18, UiKit.TextDim);
+                var hint = UiKit.Label(text("whipitup_viewer_hint"), UiKit.SmallSize, UiKit.TextDim);
                 hint.style.position = Position.Absolute;
                 hint.style.left = 10; hint.style.bottom = 8;
                 hint.pickingMode = PickingMode.Ignore;
