@@ -503,7 +503,7 @@ namespace WhipItUp.Weapons
             Humanoid humanoid = _holder as Humanoid;
             if (humanoid != null && humanoid.IsOwner() && humanoid.InAttack())
             {
-                if (RuleLog.IsOn()) ModLog.Every("WhipMotion.IsAttacking:368", 2.0, $"WhipMotion.IsAttacking: returns {true} (line 368)");
+                if (RuleLog.IsOn()) ModLog.Every("WhipMotion.IsAttacking:368", 2.0, "WhipMotion.IsAttacking: returns True (line 368)");
                 return true;
             }
 
