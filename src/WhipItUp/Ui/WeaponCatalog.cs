@@ -19,11 +19,6 @@ namespace WhipItUp.Ui
     /// </summary>
     internal static class WeaponCatalog
     {
-        /// <summary>
-        /// Every family is taken to have exactly this many levels; rank runs from 1 to 7 inclusive.
-        /// </summary>
-        private const int Ranks = Ladder.Ranks;
-
         internal static List<WeaponInfo> Build(Func<string, string> text, Action<string> log = null, Func<string, int, WeaponStats> stats = null, Func<string, bool> familyOn = null)
         {
             if (RuleLog.IsOn()) RuleLog.Verbose($"WeaponCatalog.Build(text={text}, log={log}, stats={stats}, familyOn={familyOn})");
@@ -36,7 +31,7 @@ namespace WhipItUp.Ui
                     if (log != null) log("WeaponCatalog: " + family + " is off, its weapons are not listed");
                     continue;
                 }
-                for (int rank = 1; rank <= Ranks; rank++)
+                for (int rank = 1; rank <= Ladder.Ranks; rank++)
                 {
                     string nameKey = WeaponNames.Key(family, rank);
                     string descKey = WeaponNames.DescKey(family, rank);
@@ -64,7 +59,7 @@ namespace WhipItUp.Ui
                 }
             }
             // With two of three families on, for example, the count reads 14 weapons.
-            if (log != null) log("WeaponCatalog: " + all.Count + " weapon(s) built (" + WeaponSelection.Families.Length + " families x " + Ranks + " ranks, off families left out), " + statted + " with details");
+            if (log != null) log("WeaponCatalog: " + all.Count + " weapon(s) built (" + WeaponSelection.Families.Length + " families x " + Ladder.Ranks + " ranks, off families left out), " + statted + " with details");
             if (RuleLog.IsOn()) RuleLog.Verbose($"WeaponCatalog.Build: returns {all} (line 45)");
             return all;
         }

@@ -14,8 +14,6 @@ namespace WhipItUp.Weapons {
     /// </summary>
     [HarmonyPatch(typeof(Piece.Requirement), nameof(Piece.Requirement.GetAmount))]
     internal static class FlatUpgradePatch {
-        private const int PerLevel = Ladder.MetalAmountPerLevel;
-
         [HarmonyPostfix]
         static void Postfix(Piece.Requirement __instance, int qualityLevel, ref int __result) {
             // Quality 1, the first craft, keeps its vanilla amount.
@@ -50,7 +48,7 @@ namespace WhipItUp.Weapons {
 
             _scanned = db;
             _scannedRecipes = db.m_recipes.Count;
-            FensaroCore.Common.ModLog.Verbose($"FlatUpgrade: {Flat.Count} rank-metal requirement(s) of WhipItUp recipes cost a flat {PerLevel} per upgrade ({db.m_recipes.Count} recipes scanned)");
+            FensaroCore.Common.ModLog.Verbose($"FlatUpgrade: {Flat.Count} rank-metal requirement(s) of WhipItUp recipes cost a flat {Ladder.MetalAmountPerLevel} per upgrade ({db.m_recipes.Count} recipes scanned)");
             return Flat.Count;
         }
 
